@@ -13,7 +13,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Linq;
-using Mellavex.Licensing;
 namespace Mellavex.Desktop {
  public static class ArchivePaths {
   static string Config{get{return Path.Combine(RuntimeHost.Root,"settings","archive-location.xml");}}

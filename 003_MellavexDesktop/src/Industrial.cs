@@ -22,7 +22,6 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.Content;
 using PdfSharp.Pdf.Content.Objects;
 using PdfSharp.Pdf.IO;
-using Mellavex.Licensing;
 
 namespace Mellavex.Desktop {
 public static class OfferLayout {
@@ -114,7 +113,7 @@ static class PdfPipeline {
         string temp = path + ".normalized-" + Guid.NewGuid().ToString("N");
         try {
             using (var document = PdfSharp.Pdf.IO.PdfReader.Open(path, PdfDocumentOpenMode.Modify)) {
-                if (document.AcroForm != null && document.AcroForm.Fields.Count > 0) throw new InvalidDataException("İmzalı veya etkileşimli PDF bu işlemle yeniden yazılamaz.");
+                if (document.AcroForm != null && document.AcroForm.Fields.Elements.Count > 0) throw new InvalidDataException("İmzalı veya etkileşimli PDF bu işlemle yeniden yazılamaz.");
                 // Word/LibreOffice page splitting can occasionally copy an otherwise empty template page.
                 // Remove only a final page that has no field annotation and no visible object.
                 while (document.PageCount > 1 && IsEmptyTrailingPage(document.Pages[document.PageCount - 1])) document.Pages.RemoveAt(document.PageCount - 1);

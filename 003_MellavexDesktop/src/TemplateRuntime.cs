@@ -15,7 +15,6 @@ using System.Security.Cryptography;
 using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Linq;
-using Mellavex.Licensing;
 using Environment = System.Environment;
 
 namespace Mellavex.Desktop {

@@ -1,0 +1,52 @@
+using System;
+using System.Configuration;
+using System.Data.OleDb;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Web.Script.Serialization;
+
+namespace Mellavex.Desktop {
+ /// <summary>
+ /// The layer's view of the engine it is hooked into: the user workspace, the engine's assembly and
+ /// settings, its database and the layer's logs.
+ /// </summary>
+ public static class RuntimeHost {
+  static readonly object LogLock = new object();
+  /// <summary>
+  /// The user workspace: ProfileRunner's domain has it as its base directory.
+  /// </summary>
+  public static string Root { get { return AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar); } }
+  /// <summary>
+  /// The engine's assembly as loaded in this domain (simple name UzlastirmaPro).
+  /// </summary>
+  public static Assembly Engine { get { return AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(assembly => assembly.GetName().Name == "UzlastirmaPro") ?? Assembly.Load("UzlastirmaPro"); } }
+  public static ApplicationSettingsBase Settings { get { return (ApplicationSettingsBase)Engine.GetType("UzlastirmaPro.Properties.Settings", true).GetProperty("Default", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null, null); } }
+  /// <summary>
+  /// Made through LicensePolicy.CreateConnection, so without write rights it opens read-only.
+  /// </summary>
+  public static OleDbConnection OpenDatabase() { var connection = LicensePolicy.CreateConnection("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + Path.Combine(Root, "settings", "db.mdb")); try { connection.Open(); return connection; } catch { connection.Dispose(); throw; } }
+  public static void RecordError(Exception error) { Log("errors.jsonl", new { utc = DateTime.UtcNow.ToString("o"), type = error.GetType().FullName, message = error.Message, detail = error.ToString() }); }
+  public static void TrackDocument(string path) { Log("documents.jsonl", new { utc = DateTime.UtcNow.ToString("o"), action = "open", path }); }
+  public static void NoteSaved(string source, string directory, string fileName) { Log("documents.jsonl", new { utc = DateTime.UtcNow.ToString("o"), action = "saved", source, directory, fileName }); }
+  /// <summary>
+  /// Same pairs as ProfileEditor writes: ek1 is the city, ek3 the bank, ek4 the IBAN.
+  /// </summary>
+  public static void LoadLocalProfile() {
+   string[,] pairs = { { "kullanici_ad", "kullanici_ad" }, { "kullanici_soyad", "kullanici_soyad" }, { "kullanici_sicil", "kullanici_sicil" }, { "kullanici_tc", "kullanici_tc" }, { "kullanici_cep", "kullanici_cep" }, { "kullanici_ek1", "kullanici_sehir" }, { "kullanici_adres", "kullanici_adres" }, { "kullanici_ek3", "kullanici_banka" }, { "kullanici_ek4", "kullanici_iban_no" } };
+   var settings = Settings;
+   using (var connection = OpenDatabase()) using (var command = new OleDbCommand("SELECT * FROM kullanicilar WHERE kullanici_id=?", connection)) {
+    command.Parameters.AddWithValue("id", Convert.ToInt32(settings["kullanici_id"]));
+    using (var reader = command.ExecuteReader()) {
+     if (!reader.Read()) throw new InvalidDataException("Yerel kullanıcı kaydı bulunamadı.");
+     for (int i = 0; i < pairs.GetLength(0); i++) settings[pairs[i, 1]] = Convert.ToString(reader[pairs[i, 0]]);
+    }
+   }
+  }
+  static void Log(string file, object entry) {
+   var directory = Path.Combine(Root, "logs"); Directory.CreateDirectory(directory);
+   lock (LogLock) File.AppendAllText(Path.Combine(directory, file), new JavaScriptSerializer().Serialize(entry) + Environment.NewLine, new UTF8Encoding(false));
+  }
+ }
+}
