@@ -3,6 +3,9 @@ using System.IO;
 using System.IO.Compression;
 using System.Xml.Linq;
 
+// Tests share the workspace (the test folder) and the layer's static state, so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Mellavex.Tests {
  /// <summary>Made inputs: fresh folders and small Word documents.</summary>
  static class TestFiles {
