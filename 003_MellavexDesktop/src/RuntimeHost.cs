@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Web.Script.Serialization;
+using System.Windows.Forms;
 
 namespace Mellavex.Desktop {
  /// <summary>
@@ -14,6 +15,30 @@ namespace Mellavex.Desktop {
  /// </summary>
  public static class RuntimeHost {
   static readonly object LogLock = new object();
+  static readonly System.Collections.Generic.HashSet<Form> Joined = new System.Collections.Generic.HashSet<Form>();
+  /// <summary>
+  /// The engine's Main calls this first: taskbar identity, the licence client, then the licence
+  /// gate and the sign-in. False means either was not passed and the engine ends. Afterwards every
+  /// form of the engine's assembly is joined to the layer when it opens.
+  /// </summary>
+  public static bool Start() {
+   WindowPolicy.Initialize(); LicensePolicy.Initialize();
+   if (!LicensePolicy.EnsureAccess() || !LoginSecurity.EnsureAuthenticated()) return false;
+   Application.Idle += (_, __) => { foreach (var form in Application.OpenForms.Cast<Form>().ToArray()) Join(form); };
+   return true;
+  }
+  /// <summary>
+  /// The layer's own dialogs are not the engine's and are left alone. The main window also gets the
+  /// MellavexTools panel with the licence status, and its task list once it is shown.
+  /// </summary>
+  static void Join(Form form) {
+   if (form.GetType().Assembly != Engine || !Joined.Add(form)) return; form.Disposed += (_, __) => Joined.Remove(form);
+   CorporateUi.Apply(form);
+   if (form.GetType().Name != "islistesi") return;
+   form.Controls.Add(new FlowLayoutPanel { Name = "MellavexTools", Dock = DockStyle.Top, AutoSize = true, WrapContents = false, Padding = new Padding(8, 4, 8, 4), BackColor = CorporateUi.Background });
+   MellavexLicenseUi.Attach(form);
+   if (form.Visible) CorporateUi.ActivateTasks(form); else form.Shown += (_, __) => CorporateUi.ActivateTasks(form);
+  }
   /// <summary>
   /// The user workspace: ProfileRunner's domain has it as its base directory.
   /// </summary>
