@@ -1,0 +1,77 @@
+using System;
+using System.Configuration;
+using System.Data.Common;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Mellavex.Desktop;
+using Mellavex.Lisans.Test;
+using Xunit;
+
+namespace Mellavex.Tests {
+ /// <summary>
+ /// The engine stand-in joined to the layer: the start behind the licence gate and the documents
+ /// its generators make through the layer's hooks.
+ /// </summary>
+ public class EngineTests {
+  readonly ApplicationSettingsBase settings = Workspace.Fresh();
+  static NotificationOptions Notifications(string destination) { return new NotificationOptions { CaseId = 1, PartyIds = new[] { 1, 2 }, Destination = destination, KeepExisting = true, MergePdf = false, Offers = false, InvitationFormat = ".docx", CoverFormat = ".udf" }; }
+
+  [Fact]
+  public void StartWithoutLicenceShowsActivationAndEnds() {
+   try {
+    bool started = true;
+    var closed = Workspace.Closing(form => form is ActivationForm, () => started = RuntimeHost.Start());
+    Assert.False(started);
+    Assert.Contains(closed, form => form.Text == "Uzlaştırmacı Asistanı — Demo / Lisans Onayı Gerekli");
+    Assert.True(LicensePolicy.Enforced); Assert.False(LicensePolicy.CanWrite);
+   } finally { Workspace.ResetLicence(); }
+  }
+
+  [Fact]
+  public void NotificationDocumentsAreWrittenNumberedAndRefusedBeforeWriting() {
+   var destination = TestFiles.NewFolder(); var options = Notifications(destination);
+   var first = NotificationWorkflow.Generate(null, options, null);
+   Assert.Equal(new[] { Path.Combine(destination, "Ayşe Yılmaz-1", "DavetMektubu.docx"), Path.Combine(destination, "Mehmet Demir-2", "DavetMektubu.docx"), Path.Combine(destination, "TebligatUstYazisi.udf") }, first);
+   var invitation = TemplateRuntime.ReadText(first[0]);
+   Assert.Contains("Sayın Ayşe Yılmaz", invitation); Assert.Contains("2026/101 numaralı", invitation);
+   Assert.Contains("Ankara, ", invitation); Assert.DoesNotContain("XX", invitation);
+   using (var zip = System.IO.Compression.ZipFile.OpenRead(first[2])) using (var reader = new StreamReader(zip.GetEntry("content.xml").Open())) Assert.Contains("Ayşe Yılmaz, Mehmet Demir", reader.ReadToEnd());
+   var second = NotificationWorkflow.Generate(null, options, null);
+   Assert.Equal(Path.Combine(destination, "TebligatUstYazisi (2).udf"), second[2]);
+   Assert.Equal(Path.Combine(destination, "Ayşe Yılmaz-1", "DavetMektubu (2).docx"), second[0]);
+   var written = Directory.GetFiles(destination, "*", SearchOption.AllDirectories).Length;
+   using (DbConnection connection = RuntimeHost.OpenDatabase()) using (var command = connection.CreateCommand()) { command.CommandText = "INSERT INTO taraflar (taraf_id,taraf_dosya_id,taraf_ad_soyad) VALUES (3,2,'Başka Dosya')"; command.ExecuteNonQuery(); }
+   foreach (var refused in new Action<NotificationOptions>[] { o => o.PartyIds = new[] { 1, 3 }, o => o.Invitations = o.Cover = false, o => o.CoverFormat = ".rtf" }) {
+    var wrong = Notifications(destination); refused(wrong);
+    Assert.Throws<InvalidDataException>(() => NotificationWorkflow.Generate(null, wrong, null));
+   }
+   Assert.Equal(written, Directory.GetFiles(destination, "*", SearchOption.AllDirectories).Length);
+  }
+
+  [Fact]
+  public void OutdatedPersonalTemplateGivesWayToTheCurrentDefault() {
+   var personal = TestFiles.Word(Path.Combine(RuntimeHost.Root, "templateuser", "davet_mektubu_1.docx"), "Sayın XXTarafAdXX", "Teklifi inceleyip 3 gün içinde bildiriniz.");
+   var log = Path.Combine(RuntimeHost.Root, "logs", "template-resolution.jsonl"); if (File.Exists(log)) File.Delete(log);
+   var options = Notifications(TestFiles.NewFolder()); options.Cover = false; options.PartyIds = new[] { 1 };
+   var text = TemplateRuntime.ReadText(NotificationWorkflow.Generate(null, options, null)[0]);
+   Assert.Contains("DAVET MEKTUBU", text); Assert.DoesNotContain("3 gün", text);
+   var entry = File.ReadAllLines(log).Single(); Assert.Contains("current-factory-template", entry); Assert.Contains("davet_mektubu_1.docx", entry);
+   foreach (var folder in new[] { "template", "FactoryTemplates" }) File.Delete(Path.Combine(RuntimeHost.Root, folder, "davet_mektubu.sbl"));
+   var error = Assert.ThrowsAny<Exception>(() => NotificationWorkflow.Generate(null, options, null));
+   Assert.IsType<InvalidDataException>(error.GetBaseException());
+  }
+
+  [Fact]
+  public void PrepareOfferReturnsTheCurrentArchivedOffer() {
+   var archive = TestFiles.NewFolder();
+   try {
+    ArchivePaths.Configure(archive, false); settings["kullanici_sabit_dosya"] = "1"; settings["kullanici_utf_taraf_id"] = "1";
+    var archived = TestFiles.Word(Path.Combine(archive, DateTime.Today.Year.ToString(), "2026_101", "UTeklifFormu-2026_101-Ayşe Yılmaz.docx"), "Teklifi inceleyip 7 gün içinde bildiriniz.");
+    var before = File.ReadAllBytes(archived);
+    Assert.Equal(archived, DocumentActions.PrepareOffer());
+    Assert.Equal(before, File.ReadAllBytes(archived));
+   } finally { File.Delete(Path.Combine(RuntimeHost.Root, "settings", "archive-location.xml")); }
+  }
+ }
+}
