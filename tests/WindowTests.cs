@@ -1,0 +1,106 @@
+using System;
+using System.ComponentModel;
+using System.Configuration;
+using System.Data;
+using System.Data.Common;
+using System.Drawing;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Mellavex.Desktop;
+using UzlastirmaPro;
+using Xunit;
+
+namespace Mellavex.Tests {
+ /// <summary>
+ /// The engine stand-in's windows with the layer joined, as RuntimeHost joins them behind the gate.
+ /// </summary>
+ public class WindowTests {
+  readonly ApplicationSettingsBase settings = Workspace.Fresh();
+  static void Execute(string sql) { using (DbConnection connection = RuntimeHost.OpenDatabase()) using (var command = connection.CreateCommand()) { command.CommandText = sql; command.ExecuteNonQuery(); } }
+  static T Joined<T>(T form) where T : Form { Workspace.Show(form); CorporateUi.Apply(form); return form; }
+
+  [Fact]
+  public void MainWindowAndSettingsAreRestyled() {
+   using (var main = Joined(new islistesi())) {
+    var nav = Workspace.Find<Panel>(main, "panel1");
+    Assert.Same(main, nav.Parent); Assert.Equal(DockStyle.Left, nav.Dock);
+    Assert.Equal(new[] { "Görevlerim", "Dosya", "Tebligatlar", "Şablonlar", "Gelirlerim" }, new[] { "button11", "button3", "button30", "button4", "button5" }.Select(name => Workspace.Find<Button>(main, name).Text));
+    Assert.Equal("Ayarlar", Workspace.Find<Button>(main, "button1").AccessibleName);
+    Workspace.Find<Button>(main, "button5").PerformClick();
+    Assert.Equal("1.234,50 ₺", Workspace.Find<Label>(main, "label28").Text);
+   }
+   using (var options = Joined(new Ayarlar())) Assert.Equal(new[] { "tabPage2", "tabPage4" }, CorporateUi.Descendants(options).OfType<TabControl>().Single().TabPages.Cast<TabPage>().Select(page => page.Name));
+  }
+
+  [Fact]
+  public void TaskSearchIsLiteralAndKeepsTheGridsOwnFilter() {
+   Execute("INSERT INTO isler (is_dosya_no,is_ek2,is_birim) VALUES ('A-50%','1','Mahkeme'),('A-500','1','Mahkeme')");
+   using (var main = Joined(new islistesi())) {
+    CorporateUi.ActivateTasks(main); Workspace.Find<Button>(main, "button8").PerformClick();
+    var view = ((DataTable)Workspace.Find<DataGridView>(main, "dataGridView1").DataSource).DefaultView; var search = Workspace.Find<TextBox>(main, "MellavexTaskQuery");
+    search.Text = "50%";
+    Assert.Equal(new[] { "A-50%" }, view.Cast<DataRowView>().Select(row => row["Dosya No"]));
+    search.Text = "";
+    Assert.Equal("Birim = 'Mahkeme'", view.RowFilter); Assert.Equal(2, view.Count);
+   }
+  }
+
+  [Fact]
+  public void FileMenuReachesTheEngineHandlers() {
+   using (var main = Joined(new islistesi())) {
+    var file = Workspace.Find<Button>(main, "button3");
+    var key = typeof(Control).GetFields(BindingFlags.Static | BindingFlags.NonPublic).First(field => field.Name == "ClickEvent" || field.Name == "EventClick").GetValue(null);
+    var click = ((EventHandlerList)typeof(Component).GetProperty("Events", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(file))[key];
+    var menu = click.GetInvocationList().Select(handler => handler.Target).SelectMany(target => target.GetType().GetFields().Select(field => field.GetValue(target))).OfType<ContextMenuStrip>().Single();
+    Assert.Contains(Workspace.Closing(form => form is YeniDosya, () => menu.Items[0].PerformClick()), form => form is YeniDosya);
+    Assert.Equal("-1", settings["kullanici_dosya_duzenle_id"]);
+    menu.Items[1].PerformClick();
+    Assert.True(Workspace.Find<TextBox>(main, "textBox1").Visible);
+   }
+  }
+
+  [Fact]
+  public void NewCaseFormIsReflowed() {
+   using (var entry = Joined(new YeniDosya())) {
+    var layout = Workspace.Find<TableLayoutPanel>(entry, "MellavexEntryLayout");
+    Assert.Same(layout, Workspace.Find<TextBox>(entry, "textBox1").Parent);
+    Assert.Equal("Kaydet ve Devam Et", Workspace.Find<Button>(entry, "button1").Text);
+   }
+  }
+
+  [Fact]
+  public void PartyFormChecksIdentityAndKeepsEachKindsValues() {
+   using (var party = Joined(new YeniTaraf())) {
+    var identity = Workspace.Find<TextBox>(party, "textBox2"); identity.Text = "10000000079";
+    bool valid = true;
+    Assert.NotEmpty(Workspace.Closing(form => form.Text == Brand.ProductName, () => valid = EntryForms.ValidateParty(party)));
+    Assert.False(valid); Assert.Equal(Color.FromArgb(255, 235, 238), identity.BackColor);
+    identity.Text = "10000000078"; Assert.True(EntryForms.ValidateParty(party));
+    var mother = Workspace.Find<TextBox>(party, "textBox8"); var birthplace = Workspace.Find<TextBox>(party, "textBox3");
+    mother.Text = "Fatma"; birthplace.Text = "Ankara";
+    Workspace.Find<CheckBox>(party, "checkBox2").Checked = true;
+    Assert.Equal("", mother.Text); Assert.False(Workspace.Find<CheckBox>(party, "checkBox1").Checked);
+    mother.Text = "Ankara Barosu 123";
+    Workspace.Find<CheckBox>(party, "checkBox1").Checked = true;
+    Assert.Equal("Fatma", mother.Text); Assert.Equal("Ankara", birthplace.Text);
+   }
+  }
+
+  [Fact]
+  public void NotificationCaseFilterKeepsChecksWhenEditingAndLiftsBeforeSave() {
+   Execute("INSERT INTO isler (is_id,is_dosya_no,is_ek2) VALUES (2,'2026/202','1')"); Execute("INSERT INTO taraflar (taraf_id,taraf_dosya_id,taraf_ad_soyad) VALUES (3,2,'Can Kaya')");
+   Execute("INSERT INTO Tablo1 (id,ek2,ek3,ek8) VALUES (7,'1','1,3','01.12.2026')"); settings["kullanici_sabit_tebligat_id"] = "7";
+   using (var editor = Workspace.Show(new TebligatDuzenle())) {
+    var grid = Workspace.Find<DataGridView>(editor, "dataGridView2"); var cases = Workspace.Find<ComboBox>(editor, "MellavexNotificationCase");
+    Func<string> checks = () => string.Join(",", grid.Rows.Cast<DataGridViewRow>().Select(row => row.Cells["taraf_id"].Value + "=" + row.Cells[0].FormattedValue));
+    cases.SelectedValue = 1;
+    Assert.Equal("1=True,2=False", checks());
+    cases.SelectedValue = 2; Assert.Equal("3=True", checks());
+    cases.SelectedValue = 1; Assert.Equal("1=True,2=False", checks());
+    NotificationWorkflow.BeforeSave(editor);
+    Assert.Equal("1=True,2=False,3=True", checks());
+   }
+  }
+ }
+}
