@@ -18,7 +18,7 @@ namespace Mellavex.Tests {
  public class WindowTests {
   readonly ApplicationSettingsBase settings = Workspace.Fresh();
   static void Execute(string sql) { using (DbConnection connection = RuntimeHost.OpenDatabase()) using (var command = connection.CreateCommand()) { command.CommandText = sql; command.ExecuteNonQuery(); } }
-  static T Joined<T>(T form) where T : Form { Workspace.Show(form); CorporateUi.Apply(form); return form; }
+  static T Joined<T>(T form) where T : Form { Workspace.Show(form); WindowPolicy.Attach(form); CorporateUi.Apply(form); return form; }
 
   [Fact]
   public void MainWindowAndSettingsAreRestyled() {
