@@ -52,7 +52,7 @@ namespace Mellavex.Desktop {
     bool sameAsCurrent=target.Equals(sourceRoot,StringComparison.OrdinalIgnoreCase);
     // Nesting is rejected both ways, because copying into a subfolder would pick up its own copies
     // when enumerating.
-    if(!sameAsCurrent&&(target.StartsWith(sourceRoot+"\\",StringComparison.OrdinalIgnoreCase)||sourceRoot.StartsWith(target+"\\",StringComparison.OrdinalIgnoreCase)))throw new IOException("Arşivin alt veya üst klasörü aktarım hedefi olamaz.");
+    if(!sameAsCurrent&&(target.StartsWith(sourceRoot+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)||sourceRoot.StartsWith(target+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)))throw new IOException("Arşivin alt veya üst klasörü aktarım hedefi olamaz.");
     // Appending "probe" makes the target folder itself the first directory checked, then every
     // ancestor up to the drive root.
     if(HasReparseParent(Path.Combine(target,"probe"),Path.GetPathRoot(target)))throw new IOException("Bağlantı/junction içeren arşiv hedefi güvenli aktarım için kullanılamaz.");
