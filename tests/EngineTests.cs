@@ -62,6 +62,35 @@ namespace Mellavex.Tests {
    Assert.IsType<InvalidDataException>(error.GetBaseException());
   }
 
+  static string Scalar(string sql) { using (DbConnection connection = RuntimeHost.OpenDatabase()) using (var command = connection.CreateCommand()) { command.CommandText = sql; return Convert.ToString(command.ExecuteScalar()); } }
+
+  [Fact]
+  public void SignInPasswordIsChangedInTheDatabaseAndTheStore() {
+   Assert.False(LoginSecurity.HasPassword());
+   Assert.Throws<InvalidOperationException>(() => LoginSecurity.ChangePassword("", "abc", null));
+   LoginSecurity.ChangePassword("", "gizli1", null);
+   Assert.True(LoginSecurity.HasPassword()); Assert.StartsWith("SK1", Scalar("SELECT kullanici_ek2 FROM kullanicilar WHERE kullanici_id=1"));
+   Assert.Equal("Mevcut şifre yanlış.", Assert.Throws<InvalidOperationException>(() => LoginSecurity.ChangePassword("yanlış", "gizli2", null)).Message);
+   LoginSecurity.ChangePassword("gizli1", "gizli2", null);
+  }
+
+  [Fact]
+  public void ProfileEditorSavesTheProfileAndReloadsTheSettings() {
+   Workspace.Closing(form => form.Text == "Yerel belge bilgileri", () => ProfileEditor.Show(null), dialog => {
+    var boxes = CorporateUi.Descendants(dialog).OfType<TextBox>().ToArray(); boxes[0].Text = "Deniz"; boxes[5].Text = "Ankara"; boxes[8].Text = "TR00 0001";
+    CorporateUi.Descendants(dialog).OfType<Button>().Single(button => button.Text == "Kaydet").PerformClick();
+   });
+   Assert.Equal("Ankara", Scalar("SELECT kullanici_ek1 FROM kullanicilar WHERE kullanici_id=1"));
+   Assert.Equal("Deniz", settings["kullanici_ad"]); Assert.Equal("Ankara", settings["kullanici_sehir"]); Assert.Equal("TR00 0001", settings["kullanici_iban_no"]);
+  }
+
+  [Fact]
+  public void OfficeConversionEndsInItsOwnErrorPath() {
+   var folder = TestFiles.NewFolder(); TestFiles.Word(Path.Combine(folder, "belge.docx"), "Deneme"); bool converted = true;
+   Assert.NotEmpty(Workspace.Closing(form => form.Text == Brand.ProductName, () => converted = DocumentExportService.LegacyConvert(null, "belge.docx", folder, "pdf")));
+   Assert.False(converted); Assert.False(File.Exists(Path.Combine(folder, "belge.pdf")));
+  }
+
   [Fact]
   public void PrepareOfferReturnsTheCurrentArchivedOffer() {
    var archive = TestFiles.NewFolder();

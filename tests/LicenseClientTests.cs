@@ -137,6 +137,14 @@ namespace Mellavex.Tests {
    }
    Assert.False(File.Exists(Path.Combine(LicenseServerFixture.Build, "..", ".local", "windows-test-result.json")));
   }
+
+  [Fact]
+  public void L7_UiTestDrivesTheWindowsButtonsAndWritesTheFailure() {
+   var local = Path.Combine(LicenseServerFixture.Build, "..", ".local"); var failure = Path.Combine(local, "windows-ui-failure.txt"); File.Delete(failure);
+   using (var run = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(LicenseServerFixture.Build, "MellavexLisansTest.exe") + "\" --ui-test") { UseShellExecute = false })) Assert.True(run.WaitForExit(60000));
+   Assert.Equal("Talep kodu gerçek düğmeden oluşmadı.", File.ReadAllText(failure));
+   Assert.False(File.Exists(Path.Combine(local, "windows-ui-result.json")));
+  }
  }
 
  public class ReleaseRulesTests {

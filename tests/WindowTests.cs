@@ -18,7 +18,7 @@ namespace Mellavex.Tests {
  public class WindowTests {
   readonly ApplicationSettingsBase settings = Workspace.Fresh();
   static void Execute(string sql) { using (DbConnection connection = RuntimeHost.OpenDatabase()) using (var command = connection.CreateCommand()) { command.CommandText = sql; command.ExecuteNonQuery(); } }
-  static T Joined<T>(T form) where T : Form { Workspace.Show(form); WindowPolicy.Attach(form); CorporateUi.Apply(form); return form; }
+  static T Joined<T>(T form) where T : Form { Workspace.Show(form); WindowPolicy.Attach(form); RuntimeHost.Join(form); return form; }
 
   [Fact]
   public void MainWindowAndSettingsAreRestyled() {
@@ -34,10 +34,23 @@ namespace Mellavex.Tests {
   }
 
   [Fact]
+  public void LicenceStatusShowsTheGateAndOpensTheActivationDialog() {
+   LicensePolicy.Initialize();
+   try {
+    using (var main = Joined(new islistesi())) {
+     var status = Workspace.Find<Button>(main, "MellavexLicenseStatus");
+     Assert.Equal("Lisans: Lisans onayı bekleniyor (test)", status.Text); Assert.Equal(Color.FromArgb(170, 48, 48), status.BackColor);
+     Assert.NotNull(Workspace.Find<Button>(main, "MellavexLoginSecurity"));
+     Assert.Contains(Workspace.Closing(form => form is Mellavex.Lisans.Test.ActivationForm, () => status.PerformClick()), form => form is Mellavex.Lisans.Test.ActivationForm);
+    }
+   } finally { Workspace.ResetLicence(); }
+  }
+
+  [Fact]
   public void TaskSearchIsLiteralAndKeepsTheGridsOwnFilter() {
    Execute("INSERT INTO isler (is_dosya_no,is_ek2,is_birim) VALUES ('A-50%','1','Mahkeme'),('A-500','1','Mahkeme')");
    using (var main = Joined(new islistesi())) {
-    CorporateUi.ActivateTasks(main); Workspace.Find<Button>(main, "button8").PerformClick();
+    Workspace.Find<Button>(main, "button8").PerformClick();
     var view = ((DataTable)Workspace.Find<DataGridView>(main, "dataGridView1").DataSource).DefaultView; var search = Workspace.Find<TextBox>(main, "MellavexTaskQuery");
     search.Text = "50%";
     Assert.Equal(new[] { "A-50%" }, view.Cast<DataRowView>().Select(row => row["Dosya No"]));

@@ -20,18 +20,18 @@ namespace Mellavex.Tests {
   public static ApplicationSettingsBase Fresh() {
    foreach (var folder in new[] { "settings", "template", "FactoryTemplates", "templateuser" }) Directory.CreateDirectory(Path.Combine(RuntimeHost.Root, folder));
    File.Copy(Path.Combine(Seed, "settings", "db.mdb"), Path.Combine(RuntimeHost.Root, "settings", "db.mdb"), true);
-   File.Delete(Path.Combine(RuntimeHost.Root, "settings", "archive-location.xml"));
+   foreach (var file in new[] { "archive-location.xml", "signin.dpapi", "signin.dpapi.previous" }) File.Delete(Path.Combine(RuntimeHost.Root, "settings", file));
    foreach (var file in Directory.GetFiles(Path.Combine(RuntimeHost.Root, "templateuser"))) File.Delete(file);
    foreach (var template in Directory.GetFiles(Path.Combine(Seed, "template"))) foreach (var folder in new[] { "template", "FactoryTemplates" }) File.Copy(template, Path.Combine(RuntimeHost.Root, folder, Path.GetFileName(template)), true);
    var settings = RuntimeHost.Settings; foreach (SettingsProperty property in settings.Properties) settings[property.Name] = property.DefaultValue;
    return settings;
   }
   public static void ResetLicence() { typeof(LicensePolicy).GetProperty("Enforced").SetValue(null, false); LicensePolicy.Client?.Dispose(); typeof(LicensePolicy).GetProperty("Client").SetValue(null, null); }
-  /// <summary>Runs action while a timer closes every window that match picks; returns those windows.</summary>
-  public static List<Form> Closing(Func<Form, bool> match, Action action) {
+  /// <summary>Runs action while a timer hands each window that match picks to answer, or closes it; returns those windows.</summary>
+  public static List<Form> Closing(Func<Form, bool> match, Action action, Action<Form> answer = null) {
    var closed = new List<Form>();
    using (var timer = new Timer { Interval = 100 }) {
-    timer.Tick += delegate { foreach (var form in Application.OpenForms.Cast<Form>().Where(match).ToArray()) { closed.Add(form); form.Close(); } };
+    timer.Tick += delegate { foreach (var form in Application.OpenForms.Cast<Form>().Where(match).Except(closed).ToArray()) { closed.Add(form); (answer ?? (window => window.Close()))(form); } };
     timer.Start(); action();
    }
    return closed;

@@ -31,7 +31,7 @@ namespace Mellavex.Desktop {
   /// The layer's own dialogs are not the engine's and are left alone. The main window also gets the
   /// MellavexTools panel with the licence status, and its task list once it is shown.
   /// </summary>
-  static void Join(Form form) {
+  internal static void Join(Form form) {
    if (form.GetType().Assembly != Engine || !Joined.Add(form)) return; form.Disposed += (_, __) => Joined.Remove(form);
    CorporateUi.Apply(form);
    if (form.GetType().Name != "islistesi") return;
