@@ -34,14 +34,7 @@ namespace UzlastirmaPro {
    foreach (var value in values) { var parameter = command.CreateParameter(); parameter.Value = value ?? DBNull.Value; command.Parameters.Add(parameter); }
    return command;
   }
-  public static DataTable Table(string sql, params object[] values) {
-   using (DbConnection connection = RuntimeHost.OpenDatabase()) using (var command = Command(connection, sql, values)) using (var reader = command.ExecuteReader()) {
-    var table = new DataTable();
-    for (int i = 0; i < reader.FieldCount; i++) table.Columns.Add(reader.GetName(i), reader.GetFieldType(i) == typeof(long) ? typeof(int) : reader.GetFieldType(i));
-    while (reader.Read()) { var row = table.NewRow(); for (int i = 0; i < reader.FieldCount; i++) row[i] = reader.IsDBNull(i) ? DBNull.Value : reader.GetValue(i) is long number ? (object)(int)number : reader.GetValue(i); table.Rows.Add(row); }
-    return table;
-   }
-  }
+  public static DataTable Table(string sql, params object[] values) { using (DbConnection connection = RuntimeHost.OpenDatabase()) using (var command = Command(connection, sql, values)) using (var reader = command.ExecuteReader()) { var table = new DataTable(); table.Load(reader); return table; } }
   public static string Text(string sql, params object[] values) { using (DbConnection connection = RuntimeHost.OpenDatabase()) using (var command = Command(connection, sql, values)) return Convert.ToString(command.ExecuteScalar()); }
   public static int Write(string sql, params object[] values) { using (DbConnection connection = RuntimeHost.OpenDatabase()) using (var command = Command(connection, sql, values)) return LicensePolicy.InvokeInt(new Func<DbCommand, int>(target => target.ExecuteNonQuery()), command); }
  }
