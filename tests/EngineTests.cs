@@ -41,7 +41,7 @@ namespace Mellavex.Tests {
    Assert.Equal(Path.Combine(destination, "TebligatUstYazisi (2).udf"), second[2]);
    Assert.Equal(Path.Combine(destination, "Ayşe Yılmaz-1", "DavetMektubu (2).docx"), second[0]);
    var written = Directory.GetFiles(destination, "*", SearchOption.AllDirectories).Length;
-   using (DbConnection connection = RuntimeHost.OpenDatabase()) using (var command = connection.CreateCommand()) { command.CommandText = "INSERT INTO taraflar (taraf_id,taraf_dosya_id,taraf_ad_soyad) VALUES (3,2,'Başka Dosya')"; command.ExecuteNonQuery(); }
+   Workspace.Execute("INSERT INTO taraflar (taraf_id,taraf_dosya_id,taraf_ad_soyad) VALUES (3,2,'Başka Dosya')");
    foreach (var refused in new Action<NotificationOptions>[] { o => o.PartyIds = new[] { 1, 3 }, o => o.Invitations = o.Cover = false, o => o.CoverFormat = ".rtf" }) {
     var wrong = Notifications(destination); refused(wrong);
     Assert.Throws<InvalidDataException>(() => NotificationWorkflow.Generate(null, wrong, null));
@@ -62,14 +62,12 @@ namespace Mellavex.Tests {
    Assert.IsType<InvalidDataException>(error.GetBaseException());
   }
 
-  static string Scalar(string sql) { using (DbConnection connection = RuntimeHost.OpenDatabase()) using (var command = connection.CreateCommand()) { command.CommandText = sql; return Convert.ToString(command.ExecuteScalar()); } }
-
   [Fact]
   public void SignInPasswordIsChangedInTheDatabaseAndTheStore() {
    Assert.False(LoginSecurity.HasPassword());
    Assert.Throws<InvalidOperationException>(() => LoginSecurity.ChangePassword("", "abc", null));
    LoginSecurity.ChangePassword("", "gizli1", null);
-   Assert.True(LoginSecurity.HasPassword()); Assert.StartsWith("SK1", Scalar("SELECT kullanici_ek2 FROM kullanicilar WHERE kullanici_id=1"));
+   Assert.True(LoginSecurity.HasPassword()); Assert.StartsWith("SK1", Workspace.Scalar("SELECT kullanici_ek2 FROM kullanicilar WHERE kullanici_id=1"));
    Assert.Equal("Mevcut şifre yanlış.", Assert.Throws<InvalidOperationException>(() => LoginSecurity.ChangePassword("yanlış", "gizli2", null)).Message);
    LoginSecurity.ChangePassword("gizli1", "gizli2", null);
   }
@@ -80,7 +78,7 @@ namespace Mellavex.Tests {
     var boxes = CorporateUi.Descendants(dialog).OfType<TextBox>().ToArray(); boxes[0].Text = "Deniz"; boxes[5].Text = "Ankara"; boxes[8].Text = "TR00 0001";
     CorporateUi.Descendants(dialog).OfType<Button>().Single(button => button.Text == "Kaydet").PerformClick();
    });
-   Assert.Equal("Ankara", Scalar("SELECT kullanici_ek1 FROM kullanicilar WHERE kullanici_id=1"));
+   Assert.Equal("Ankara", Workspace.Scalar("SELECT kullanici_ek1 FROM kullanicilar WHERE kullanici_id=1"));
    Assert.Equal("Deniz", settings["kullanici_ad"]); Assert.Equal("Ankara", settings["kullanici_sehir"]); Assert.Equal("TR00 0001", settings["kullanici_iban_no"]);
   }
 

@@ -17,7 +17,6 @@ namespace Mellavex.Tests {
  /// </summary>
  public class WindowTests {
   readonly ApplicationSettingsBase settings = Workspace.Fresh();
-  static void Execute(string sql) { using (DbConnection connection = RuntimeHost.OpenDatabase()) using (var command = connection.CreateCommand()) { command.CommandText = sql; command.ExecuteNonQuery(); } }
   static T Joined<T>(T form) where T : Form { Workspace.Show(form); WindowPolicy.Attach(form); RuntimeHost.Join(form); return form; }
 
   [Fact]
@@ -48,7 +47,7 @@ namespace Mellavex.Tests {
 
   [Fact]
   public void TaskSearchIsLiteralAndKeepsTheGridsOwnFilter() {
-   Execute("INSERT INTO isler (is_dosya_no,is_ek2,is_birim) VALUES ('A-50%','1','Mahkeme'),('A-500','1','Mahkeme')");
+   Workspace.Execute("INSERT INTO isler (is_dosya_no,is_ek2,is_birim) VALUES ('A-50%','1','Mahkeme'),('A-500','1','Mahkeme')");
    using (var main = Joined(new islistesi())) {
     Workspace.Find<Button>(main, "button8").PerformClick();
     var view = ((DataTable)Workspace.Find<DataGridView>(main, "dataGridView1").DataSource).DefaultView; var search = Workspace.Find<TextBox>(main, "MellavexTaskQuery");
@@ -102,8 +101,8 @@ namespace Mellavex.Tests {
 
   [Fact]
   public void NotificationCaseFilterKeepsChecksWhenEditingAndLiftsBeforeSave() {
-   Execute("INSERT INTO isler (is_id,is_dosya_no,is_ek2) VALUES (2,'2026/202','1')"); Execute("INSERT INTO taraflar (taraf_id,taraf_dosya_id,taraf_ad_soyad) VALUES (3,2,'Can Kaya')");
-   Execute("INSERT INTO Tablo1 (id,ek2,ek3,ek8) VALUES (7,'1','1,3','01.12.2026')"); settings["kullanici_sabit_tebligat_id"] = "7";
+   Workspace.Execute("INSERT INTO isler (is_id,is_dosya_no,is_ek2) VALUES (2,'2026/202','1')"); Workspace.Execute("INSERT INTO taraflar (taraf_id,taraf_dosya_id,taraf_ad_soyad) VALUES (3,2,'Can Kaya')");
+   Workspace.Execute("INSERT INTO Tablo1 (id,ek2,ek3,ek8) VALUES (7,'1','1,3','01.12.2026')"); settings["kullanici_sabit_tebligat_id"] = "7";
    using (var editor = Workspace.Show(new TebligatDuzenle())) {
     var grid = Workspace.Find<DataGridView>(editor, "dataGridView2"); var cases = Workspace.Find<ComboBox>(editor, "MellavexNotificationCase");
     Func<string> checks = () => string.Join(",", grid.Rows.Cast<DataGridViewRow>().Select(row => row.Cells["taraf_id"].Value + "=" + row.Cells[0].FormattedValue));

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Data.Common;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -26,6 +27,13 @@ namespace Mellavex.Tests {
    var settings = RuntimeHost.Settings; foreach (SettingsProperty property in settings.Properties) settings[property.Name] = property.DefaultValue;
    return settings;
   }
+  public static DbCommand Command(DbConnection connection, string sql, params object[] values) {
+   var command = connection.CreateCommand(); command.CommandText = sql;
+   foreach (var value in values) { var parameter = command.CreateParameter(); parameter.Value = value; command.Parameters.Add(parameter); }
+   return command;
+  }
+  public static int Execute(string sql, params object[] values) { using (DbConnection connection = RuntimeHost.OpenDatabase()) using (var command = Command(connection, sql, values)) return command.ExecuteNonQuery(); }
+  public static string Scalar(string sql, params object[] values) { using (DbConnection connection = RuntimeHost.OpenDatabase()) using (var command = Command(connection, sql, values)) return Convert.ToString(command.ExecuteScalar()); }
   public static void ResetLicence() { typeof(LicensePolicy).GetProperty("Enforced").SetValue(null, false); LicensePolicy.Client?.Dispose(); typeof(LicensePolicy).GetProperty("Client").SetValue(null, null); }
   /// <summary>Runs action while a timer hands each window that match picks to answer, or closes it; returns those windows.</summary>
   public static List<Form> Closing(Func<Form, bool> match, Action action, Action<Form> answer = null) {
