@@ -25,8 +25,8 @@ namespace UzlastirmaPro {
  }
 
  /// <summary>
- /// The engine's database access: positional parameters, reads into tables whose whole numbers
- /// are Int32 as Jet gives them, and writes through the layer's licence gate.
+ /// The engine's database access: positional parameters, reads into tables as the provider types
+ /// them, and writes through the layer's licence gate.
  /// </summary>
  static class Db {
   static DbCommand Command(DbConnection connection, string sql, object[] values) {
