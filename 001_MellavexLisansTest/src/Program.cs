@@ -19,9 +19,6 @@ namespace Mellavex.Lisans.Test
                 // Set before any HTTP call, so HTTPS requests on .NET Framework 4.5 can use TLS
                 // 1.2.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                Application.EnableVisualStyles();
-                Application.SetCompatibleTextRenderingDefault(false);
-
                 // Either flag anywhere in the arguments picks headless storage and endpoint. The
                 // test itself only runs when the flag is the first argument.
                 var headless = Array.IndexOf(args, "--self-test") >= 0
@@ -49,6 +46,9 @@ namespace Mellavex.Lisans.Test
                 {
                     if (args.Length > 0 && args[0] == "--self-test")
                         return SelfTest(client, root).GetAwaiter().GetResult();
+                    // After the headless self-test, which needs no display.
+                    Application.EnableVisualStyles();
+                    Application.SetCompatibleTextRenderingDefault(false);
                     using (var form = new ActivationForm(client))
                     {
                         if (args.Length > 0 && args[0] == "--ui-test")

@@ -68,7 +68,7 @@ public static class EntryForms {
                 var list = new CheckedListBox { Dock = DockStyle.Fill, CheckOnClick = true, Font = new Font("Segoe UI", 11F) };
                 // An item is pre-checked if it equals the whole role text or any comma-separated
                 // part of it.
-                foreach (var item in primary.Items) list.Items.Add(item, string.Equals(item.ToString(), role.Text, StringComparison.CurrentCultureIgnoreCase) || role.Text.Split(',').Any(part => string.Equals(part.Trim(), item.ToString(), StringComparison.CurrentCultureIgnoreCase)));
+                foreach (var item in primary.Items.Cast<string>().Where(item => !item.Contains(","))) list.Items.Add(item, string.Equals(item.ToString(), role.Text, StringComparison.CurrentCultureIgnoreCase) || role.Text.Split(',').Any(part => string.Equals(part.Trim(), item.ToString(), StringComparison.CurrentCultureIgnoreCase)));
                 var ok = new Button { Dock = DockStyle.Bottom, Text = "Seçimi uygula", Height = 40, DialogResult = DialogResult.OK, BackColor = Brand.Teal, ForeColor = Color.White };
                 chooser.Controls.Add(list); chooser.Controls.Add(ok); chooser.AcceptButton = ok;
                 // Selecting the joined value writes it to the role box through the combo handler.

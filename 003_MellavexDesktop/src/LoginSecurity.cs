@@ -130,7 +130,7 @@ namespace Mellavex.Desktop
                 var info = new Label { Left = 22, Top = 213, Width = 485, Height = 85 }; form.Controls.Add(info);
                 var create = Button(form, "Kurtarma Kodu Oluştur", 22, 315, 235);
                 var check = Button(form, "Onayı Kontrol Et", 270, 315, 237);
-                var copy = Button(form, "Kodu Kopyala", 350, 206, 157);
+                var copy = Button(form, "Kodu Kopyala", 350, 206, 157); copy.BringToFront();
                 copy.Click += delegate { if (code.Text.Length > 0) Clipboard.SetText(code.Text); };
                 Dictionary<string, object> ready = null;
                 create.Click += async delegate {

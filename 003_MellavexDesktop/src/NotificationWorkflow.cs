@@ -116,8 +116,8 @@ namespace Mellavex.Desktop
                 header.Controls.Add(new Label { Text = "Önce dosya seçiniz", AutoSize = true, Margin = new Padding(0, 6, 12, 0) });
                 header.Controls.Add(cases);
                 grid.Parent.Controls.Add(header);
-                header.BringToFront();
                 grid.Dock = DockStyle.Fill;
+                grid.BringToFront();
                 string caseId = Convert.ToString(RuntimeHost.Settings["kullanici_sabit_dosya"]);
                 bool update = notification != null;
                 Action apply = () =>

@@ -19,13 +19,13 @@ namespace Mellavex.Desktop {
   /// <summary>
   /// The engine's Main calls this first: taskbar identity, the licence client, then the licence
   /// gate and the sign-in. False means either was not passed and the engine ends. Afterwards every
-  /// form of the engine's assembly is joined to the layer when it opens.
+  /// form of the engine's assembly is joined to the layer when it opens. The join's Idle handler is
+  /// added before the window policy's, so each form is reflowed before it is fitted to the screen.
   /// </summary>
   public static bool Start() {
-   WindowPolicy.Initialize(); LicensePolicy.Initialize();
-   if (!LicensePolicy.EnsureAccess() || !LoginSecurity.EnsureAuthenticated()) return false;
    Application.Idle += (_, __) => { foreach (var form in Application.OpenForms.Cast<Form>().ToArray()) Join(form); };
-   return true;
+   WindowPolicy.Initialize(); LicensePolicy.Initialize();
+   return LicensePolicy.EnsureAccess() && LoginSecurity.EnsureAuthenticated();
   }
   /// <summary>
   /// The layer's own dialogs are not the engine's and are left alone. The main window also gets the
