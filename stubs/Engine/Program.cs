@@ -60,7 +60,7 @@ namespace UzlastirmaPro {
    return Generate("davet_mektubu", directory, fileName, values);
   }
   public bool TEBLIGATUSTYAZIOlustur(string[] partyIds, string notificationId, string directory, string fileName, string format, string unused, bool overwrite, string date) {
-   var values = CaseValues(TarafDosyaIDGetir(partyIds.FirstOrDefault()), DateTime.ParseExact(date, "dd/MM/yyyy", CultureInfo.InvariantCulture));
+   var values = CaseValues(TarafDosyaIDGetir(partyIds.FirstOrDefault()), DateTime.ParseExact(date, "dd/MM/yyyy", CultureInfo.CurrentCulture));
    values["XXTaraflarXX"] = string.Join(", ", partyIds.Select(TarafAdGetir)); values["XXTebligatNoXX"] = notificationId;
    return Generate("tebligat_ust_yazisi", directory, fileName, values);
   }
@@ -82,30 +82,46 @@ namespace UzlastirmaPro {
   }
   /// <summary>
   /// The user's personal template when there is one, else the installed one, copied through the
-  /// layer's hook and filled in place. False when the layer refuses the copy.
+  /// layer's hook and filled in place under temp/; a document for a folder outside temp/ is filled
+  /// in a working folder and saved there through the hook. False when the layer refuses a copy.
   /// </summary>
   static bool Generate(string key, string directory, string fileName, System.Collections.Generic.Dictionary<string, string> values) {
    var personal = Path.Combine(RuntimeHost.Root, "templateuser", key + "_" + Properties.Settings.Default.kullanici_id + ".docx");
-   if (DocumentActions.CopyGenerated(File.Exists(personal) ? personal : Path.Combine(RuntimeHost.Root, "template", key + ".sbl"), directory, fileName) != 1) return false;
+   var working = Path.GetFullPath(directory).StartsWith(Path.GetFullPath(Path.Combine(RuntimeHost.Root, "temp")) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ? directory : Path.Combine(RuntimeHost.Root, "temp", "engine-" + Guid.NewGuid().ToString("N"));
+   if (DocumentActions.CopyGenerated(File.Exists(personal) ? personal : Path.Combine(RuntimeHost.Root, "template", key + ".sbl"), working, fileName) != 1) return false;
    var filled = DocumentFields.NormalizeValues(string.Join("]", values.Keys), string.Join("]", values.Values.Select(value => (value ?? "").Replace("]", ")")))).Split(']');
-   using (var package = ZipFile.Open(Path.Combine(directory, fileName), ZipArchiveMode.Update)) {
+   using (var package = ZipFile.Open(Path.Combine(working, fileName), ZipArchiveMode.Update)) {
     var entry = package.GetEntry("word/document.xml"); string xml;
     using (var reader = new StreamReader(entry.Open())) xml = reader.ReadToEnd();
     int index = 0; foreach (var marker in values.Keys) xml = xml.Replace(marker, SecurityElement.Escape(filled[index++]));
     entry.Delete(); using (var writer = new StreamWriter(package.CreateEntry("word/document.xml").Open())) writer.Write(xml);
    }
-   return true;
+   return working == directory || DocumentActions.CopyGenerated(Path.Combine(working, fileName), directory, fileName) == 1;
   }
  }
 }
 
 namespace UzlastirmaPro.Properties {
  /// <summary>
+ /// The engine's image that the layer compares the delivery picture with: a blank placeholder, the
+ /// same object on every read.
+ /// </summary>
+ internal static class Resources {
+  static readonly System.Drawing.Bitmap reopen = new System.Drawing.Bitmap(1, 1);
+  internal static System.Drawing.Bitmap dosyayiyenidenac { get { return reopen; } }
+ }
+
+ /// <summary>
  /// The engine's user settings that the layer reads and writes.
  /// </summary>
  internal sealed class Settings : ApplicationSettingsBase {
   static readonly Settings defaultInstance = (Settings)Synchronized(new Settings());
   public static Settings Default { get { return defaultInstance; } }
+  /// <summary>
+  /// Mono's settings provider saves a setting that was never assigned in this session as empty,
+  /// which would lose kullanici_id; assigning each its own value first saves every value held.
+  /// </summary>
+  public override void Save() { foreach (SettingsProperty property in Properties) this[property.Name] = this[property.Name]; base.Save(); }
   [UserScopedSetting, DefaultSettingValue("1")] public string kullanici_id { get { return (string)this["kullanici_id"]; } set { this["kullanici_id"] = value; } }
   [UserScopedSetting, DefaultSettingValue("")] public string kullanici_ad { get { return (string)this["kullanici_ad"]; } set { this["kullanici_ad"] = value; } }
   [UserScopedSetting, DefaultSettingValue("")] public string kullanici_soyad { get { return (string)this["kullanici_soyad"]; } set { this["kullanici_soyad"] = value; } }
