@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Mellavex.Desktop;
 using Mellavex.Lisans.Test;
+using UzlastirmaPro;
 using Xunit;
 
 namespace Mellavex.Tests {
@@ -31,7 +32,10 @@ namespace Mellavex.Tests {
   [Fact]
   public void NotificationDocumentsAreWrittenNumberedAndRefusedBeforeWriting() {
    var destination = TestFiles.NewFolder(); var options = Notifications(destination);
-   var first = NotificationWorkflow.Generate(null, options, null);
+   // In the users' culture, whose date separator is a dot.
+   var culture = System.Threading.Thread.CurrentThread.CurrentCulture; System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+   string[] first;
+   try { first = NotificationWorkflow.Generate(null, options, null); } finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
    Assert.Equal(new[] { Path.Combine(destination, "Ayşe Yılmaz-1", "DavetMektubu.docx"), Path.Combine(destination, "Mehmet Demir-2", "DavetMektubu.docx"), Path.Combine(destination, "TebligatUstYazisi.udf") }, first);
    var invitation = TemplateRuntime.ReadText(first[0]);
    Assert.Contains("Sayın Ayşe Yılmaz", invitation); Assert.Contains("2026/101 numaralı", invitation);
@@ -90,11 +94,19 @@ namespace Mellavex.Tests {
   }
 
   [Fact]
-  public void PrepareOfferReturnsTheCurrentArchivedOffer() {
-   var archive = TestFiles.NewFolder();
+  public void OfferFormArchivesTheOfferThatPrepareOfferReturns() {
+   // Outside temp/, as an archive is.
+   var archive = Path.Combine(RuntimeHost.Root, "archive-" + Guid.NewGuid().ToString("N"));
    try {
     ArchivePaths.Configure(archive, false); settings["kullanici_sabit_dosya"] = "1"; settings["kullanici_utf_taraf_id"] = "1";
-    var archived = TestFiles.Word(Path.Combine(archive, DateTime.Today.Year.ToString(), "2026_101", "UTeklifFormu-2026_101-Ayşe Yılmaz.docx"), "Teklifi inceleyip 7 gün içinde bildiriniz.");
+    using (var form = Workspace.Show(new UzlastirmaTeklifFormu())) {
+     Workspace.Find<TextBox>(form, "textBox1").Text = "Taraflar EDİMLİ UZLAŞMA ile anlaşabilir.";
+     string said = null;
+     Workspace.Closing(notice => notice.Text == Brand.ProductName, () => Workspace.Find<Button>(form, "button1").PerformClick(), notice => { said = CorporateUi.Descendants(notice).OfType<TextBox>().Single().Text; notice.Close(); });
+     Assert.Equal("Teklif kaydedildi.", said);
+    }
+    var archived = Path.Combine(archive, DateTime.Today.Year.ToString(), "2026_101", "UTeklifFormu-2026_101-Ayşe Yılmaz.docx");
+    using (var zip = System.IO.Compression.ZipFile.OpenRead(archived)) Assert.Contains(System.Xml.Linq.XDocument.Load(zip.GetEntry("word/document.xml").Open()).Descendants(TestFiles.W + "r"), run => run.Value == "EDİMLİ UZLAŞMA" && run.Descendants(TestFiles.W + "b").Any());
     var before = File.ReadAllBytes(archived);
     Assert.Equal(archived, DocumentActions.PrepareOffer());
     Assert.Equal(before, File.ReadAllBytes(archived));

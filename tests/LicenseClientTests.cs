@@ -86,6 +86,20 @@ namespace Mellavex.Tests {
   }
 
   [Fact]
+  public void L2_CopyHandsTheRequestCodeToTheSinkAndSaysSo() {
+   using (var client = NewClient(TestFiles.NewFolder()))
+    WithForm(client, form => {
+     var status = Field<Label>(form, "status"); var code = Field<TextBox>(form, "code"); var copied = new List<string>(); form.CopySink = copied.Add;
+     var before = status.Text;
+     form.CopyButton.PerformClick();
+     Assert.Empty(copied); Assert.Equal(before, status.Text);
+     code.Text = "ABCDE-FGHIJ-KLMNO-PQRST-UVWXY";
+     form.CopyButton.PerformClick();
+     Assert.Equal(new[] { code.Text }, copied); Assert.Equal("Talep kodu kopyalandı.", status.Text);
+    });
+  }
+
+  [Fact]
   public void L3_StatusCheckShowsTheServersRefusal() {
    using (var client = NewClient(TestFiles.NewFolder()))
     WithForm(client, form => {
@@ -122,6 +136,25 @@ namespace Mellavex.Tests {
     Assert.Equal("Lisans onayı bekleniyor", state.Reason);
     Assert.False(state.CanWrite);
    }
+  }
+
+  [Fact]
+  public void L5_RecoveryRequestNeedsConsentAndNameThenEndsInTheServersRefusal() {
+   using (var client = NewClient(TestFiles.NewFolder()))
+    WithForm(client, form => {
+     var status = Field<Label>(form, "status"); var name = Field<TextBox>(form, "fullName"); var recover = All(form).OfType<Button>().Single(b => b.Text == "Şifremi Unuttum — Kurtarma Talebi");
+     var before = server.Requests().Length;
+     name.Text = "Ayşe Yılmaz";
+     Click(recover, () => true);
+     Assert.Equal("Bilgi aktarımı için onay kutusunu işaretleyiniz.", status.Text);
+     Field<CheckBox>(form, "consent").Checked = true; name.Text = "Al";
+     Click(recover, () => true);
+     Assert.Equal("Ad ve soyad giriniz.", status.Text);
+     name.Text = "Ayşe Yılmaz";
+     Click(recover, () => status.Text == server.Refusal);
+     Assert.Equal(server.Refusal, status.Text);
+     Assert.Equal(new[] { "POST /v1/device/request" }, server.Requests(before + 1).Skip(before));
+    });
   }
 
   [Fact]

@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Configuration;
 using System.Data;
 using System.Data.Common;
 using System.Drawing;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -28,6 +31,13 @@ namespace Mellavex.Tests {
     Assert.Equal("Ayarlar", Workspace.Find<Button>(main, "button1").AccessibleName);
     Workspace.Find<Button>(main, "button5").PerformClick();
     Assert.Equal("1.234,50 ₺", Workspace.Find<Label>(main, "label28").Text);
+    var heading = Workspace.Find<PictureBox>(main, "pictureBox5"); Assert.Equal("Taraflar", heading.AccessibleName); Assert.NotNull(heading.Image);
+    // The document menu's four categories, each holding its buttons; the last also the cover note.
+    var categories = new List<string>();
+    foreach (Control item in Workspace.Find<Panel>(main, "panelEvrakEkle").Controls.OfType<FlowLayoutPanel>().Single().Controls) if (item is Label) categories.Add(item.Text + ":"); else categories[categories.Count - 1] += "|" + item.Text;
+    Assert.Equal(new[] { "Teklif ve görüşme işlemleri:", "Rapor ve sonuç işlemleri:", "Süre ve talimat işlemleri:", "Mali ve diğer belgeler:" }, categories.Select(category => category.Substring(0, category.IndexOf(':') + 1)));
+    Assert.Equal(new[] { 4, 2, 4, 3 }, categories.Select(category => category.Split('|').Length - 1));
+    Assert.Contains("|Ek Süre Talebi (+20 gün)|", categories[2] + "|");
    }
    using (var options = Joined(new Ayarlar())) Assert.Equal(new[] { "tabPage2", "tabPage4" }, CorporateUi.Descendants(options).OfType<TabControl>().Single().TabPages.Cast<TabPage>().Select(page => page.Name));
   }
@@ -55,6 +65,9 @@ namespace Mellavex.Tests {
     Assert.Equal(new[] { "A-50%" }, view.Cast<DataRowView>().Select(row => row["Dosya No"]));
     search.Text = "";
     Assert.Equal("Birim = 'Mahkeme'", view.RowFilter); Assert.Equal(2, view.Count);
+    // A search after another filter starts over from that filter alone.
+    Workspace.Find<Button>(main, "button19").PerformClick(); search.Text = "2026/";
+    Assert.Equal(new[] { "2026/101" }, ((DataTable)Workspace.Find<DataGridView>(main, "dataGridView1").DataSource).DefaultView.Cast<DataRowView>().Select(row => row["Dosya No"]));
    }
   }
 
@@ -89,6 +102,16 @@ namespace Mellavex.Tests {
     Assert.NotEmpty(Workspace.Closing(form => form.Text == Brand.ProductName, () => valid = EntryForms.ValidateParty(party)));
     Assert.False(valid); Assert.Equal(Color.FromArgb(255, 235, 238), identity.BackColor);
     identity.Text = "10000000078"; Assert.True(EntryForms.ValidateParty(party));
+    // The role chooser offers and joins single roles, and ticks the ones chosen before.
+    string[] offered = null, ticked = null;
+    Action<string[]> choose = picks => Workspace.Closing(form => form.Text == "Taraf sıfatları", () => Workspace.Find<Button>(party, "MellavexAdditionalRoles").PerformClick(), chooser => {
+     var list = chooser.Controls.OfType<CheckedListBox>().Single(); offered = list.Items.Cast<string>().ToArray(); ticked = list.CheckedItems.Cast<string>().ToArray();
+     foreach (var pick in picks) list.SetItemChecked(list.Items.IndexOf(pick), true);
+     chooser.Controls.OfType<Button>().Single().PerformClick();
+    });
+    choose(new[] { "Şüpheli", "Mağdur" }); choose(new string[0]);
+    Assert.Equal(new[] { "Şüpheli", "Mağdur" }, ticked); Assert.DoesNotContain(offered, item => item.Contains(","));
+    Assert.Equal("Şüpheli, Mağdur", Workspace.Find<TextBox>(party, "textBox1").Text);
     var mother = Workspace.Find<TextBox>(party, "textBox8"); var birthplace = Workspace.Find<TextBox>(party, "textBox3");
     mother.Text = "Fatma"; birthplace.Text = "Ankara";
     Workspace.Find<CheckBox>(party, "checkBox2").Checked = true;
@@ -105,6 +128,7 @@ namespace Mellavex.Tests {
    Workspace.Execute("INSERT INTO Tablo1 (id,ek2,ek3,ek8) VALUES (7,'1','1,3','01.12.2026')"); settings["kullanici_sabit_tebligat_id"] = "7";
    using (var editor = Workspace.Show(new TebligatDuzenle())) {
     var grid = Workspace.Find<DataGridView>(editor, "dataGridView2"); var cases = Workspace.Find<ComboBox>(editor, "MellavexNotificationCase");
+    Assert.True(grid.Top >= Workspace.Find<Control>(editor, "MellavexNotificationFilter").Bottom);
     Func<string> checks = () => string.Join(",", grid.Rows.Cast<DataGridViewRow>().Select(row => row.Cells["taraf_id"].Value + "=" + row.Cells[0].FormattedValue));
     cases.SelectedValue = 1;
     Assert.Equal("1=True,2=False", checks());
@@ -113,6 +137,45 @@ namespace Mellavex.Tests {
     NotificationWorkflow.BeforeSave(editor);
     Assert.Equal("1=True,2=False,3=True", checks());
    }
+  }
+
+  /// <summary>Answers a styled notice with its Evet or Tamam button.</summary>
+  static void Agree(Form notice) { notice.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().First(button => button.DialogResult == DialogResult.Yes || button.DialogResult == DialogResult.OK).PerformClick(); }
+
+  [Fact]
+  public void DocumentDialogAppliesTheEditedWorkingCopyAndKeepsThePreviousVersion() {
+   var original = TestFiles.Word(Path.Combine(TestFiles.NewFolder(), "Tutanak.docx"), "İlk metin"); var temp = Path.Combine(RuntimeHost.Root, "temp");
+   using (var dialog = Workspace.Show(DocumentActions.Create(original))) {
+    Func<string, Button> button = caption => CorporateUi.Descendants(dialog).OfType<Button>().Single(item => item.Text.StartsWith(caption));
+    var before = Directory.GetDirectories(temp, "edit-*");
+    // Opening the copy in an editor may fail here; the copy is made first all the same.
+    Workspace.Closing(form => form.Text == Brand.ProductName, () => button("Düzenle").PerformClick());
+    var copy = Path.Combine(Directory.GetDirectories(temp, "edit-*").Except(before).Single(), "Tutanak.docx");
+    Assert.Contains("İlk metin", TemplateRuntime.ReadText(copy));
+    TestFiles.Word(copy, "Düzenlenmiş metin");
+    Assert.Equal(2, Workspace.Closing(form => form.Text == Brand.ProductName, () => button("Güncelle").PerformClick(), Agree).Count);
+   }
+   Assert.Contains("Düzenlenmiş metin", TemplateRuntime.ReadText(original));
+   Assert.Contains("İlk metin", TemplateRuntime.ReadText(Directory.GetFiles(Path.GetDirectoryName(original), "Tutanak.docx.*.previous").Single()));
+  }
+
+  [Fact]
+  public void TemplateFormatMakesThePersonalCopyAndResetRestoresTheDefaultWithABackup() {
+   var personal = Path.Combine(RuntimeHost.Root, "templateuser", "uzlasma_teklif_formu_1.docx"); string narrowed = null;
+   Func<string, string> body = path => { using (var zip = ZipFile.OpenRead(path)) using (var reader = new StreamReader(zip.GetEntry("word/document.xml").Open())) return reader.ReadToEnd(); };
+   Workspace.Closing(form => form.Text.StartsWith("Şablon Ayarları") || form.Text == Brand.ProductName, () => TemplateManager.Show(null), form => {
+    if (form.Text == Brand.ProductName) { Agree(form); return; }
+    // Clicked after this tick, so the timer can answer the questions the clicks ask.
+    form.BeginInvoke((Action)delegate {
+     Func<string, Button> button = caption => CorporateUi.Descendants(form).OfType<Button>().Single(item => item.Text == caption);
+     form.Controls.OfType<ListView>().Single().Items.Cast<ListViewItem>().Single(item => item.Text == "Uzlaştırma Teklif Formu").Selected = true;
+     button("Dar kenar boşlukları").PerformClick(); narrowed = body(personal);
+     button("Güncel varsayılanı uygula").PerformClick(); form.Close();
+    });
+   });
+   Assert.Contains("w:left=\"720\"", narrowed);
+   Assert.Equal(File.ReadAllBytes(Path.Combine(RuntimeHost.Root, "FactoryTemplates", "uzlasma_teklif_formu.sbl")), File.ReadAllBytes(personal));
+   Assert.Equal(narrowed, body(Directory.GetFiles(Path.GetDirectoryName(personal), "uzlasma_teklif_formu_1.docx.before-reset-*").Single()));
   }
  }
 }
