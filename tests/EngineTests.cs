@@ -61,6 +61,10 @@ namespace Mellavex.Tests {
    var text = TemplateRuntime.ReadText(NotificationWorkflow.Generate(null, options, null)[0]);
    Assert.Contains("DAVET MEKTUBU", text); Assert.DoesNotContain("3 gün", text);
    var entry = File.ReadAllLines(log).Single(); Assert.Contains("current-factory-template", entry); Assert.Contains("davet_mektubu_1.docx", entry);
+   // A template is copied for generation only into temp/, whatever file name the engine passes.
+   var outside = Path.Combine(RuntimeHost.Root, "davet-" + Guid.NewGuid().ToString("N") + ".docx");
+   Assert.Equal(0, TemplateRuntime.CopyForGeneration(Path.Combine(RuntimeHost.Root, "template", "davet_mektubu.sbl"), TestFiles.NewFolder(), outside));
+   Assert.False(File.Exists(outside));
    foreach (var folder in new[] { "template", "FactoryTemplates" }) File.Delete(Path.Combine(RuntimeHost.Root, folder, "davet_mektubu.sbl"));
    var error = Assert.ThrowsAny<Exception>(() => NotificationWorkflow.Generate(null, options, null));
    Assert.IsType<InvalidDataException>(error.GetBaseException());

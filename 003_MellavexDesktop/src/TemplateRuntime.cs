@@ -51,9 +51,9 @@ public static class TemplateRuntime {
         var approvedTemplateFolder = new[] { "template", "templateuser", "FactoryTemplates" }.Any(name => string.Equals(folder, Path.GetFullPath(Path.Combine(RuntimeHost.Root, name)), StringComparison.OrdinalIgnoreCase));
         var tempRoot = Path.GetFullPath(Path.Combine(RuntimeHost.Root, "temp")) + Path.DirectorySeparatorChar;
         // Returns 0 without copying unless the source sits directly in an approved folder and the
-        // target is under temp. The trailing separator stops a sibling such as "temp2" from
-        // matching.
-        if (!approvedTemplateFolder || !Path.GetFullPath(directory).StartsWith(tempRoot, StringComparison.OrdinalIgnoreCase)) return 0;
+        // target, file name included, is under temp. The trailing separator stops a sibling such
+        // as "temp2" from matching.
+        if (!approvedTemplateFolder || !Path.GetFullPath(Path.Combine(directory, fileName)).StartsWith(tempRoot, StringComparison.OrdinalIgnoreCase)) return 0;
         // InvalidDataException from Resolve is not caught here and reaches the caller.
         try { LicensePolicy.DemandWrite(); var resolved = Resolve(source); Directory.CreateDirectory(directory); File.Copy(resolved, Path.Combine(directory, fileName), true); return 1; }
         catch (OperationCanceledException) { return -1; }
