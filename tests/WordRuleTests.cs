@@ -69,7 +69,8 @@ namespace Mellavex.Tests {
     E("tblGrid", E("gridCol", A("w", 2000)), E("gridCol", A("w", 3000))),
     E("tr", Cell("a", Val("vMerge", "restart")), Cell("b", E("tcBorders", Border("right", "dashed", 16)))),
     E("tr", Cell("", E("vMerge")), Cell("d")));
-   var rows = Udf(TestFiles.NewFolder(), Part("document", E("body", table))).Element("elements").Element("table").Elements("row").ToArray();
+   // In a block-level content control, as a form's table may be.
+   var rows = Udf(TestFiles.NewFolder(), Part("document", E("body", E("sdt", E("sdtContent", table))))).Element("elements").Element("table").Elements("row").ToArray();
    string Describe(XElement cell) { return string.Join("|", new[] { "borderSpec", "borderWidth", "borderStyle" }.Select(name => (string)cell.Attribute(name))); }
    // Bits: top 2, right 4, bottom 8, left 16. The merged pair loses the edge between them.
    Assert.Equal(new[] { "18|1|borderStyle-plain", "14|2|borderStyle-dashed" }, rows[0].Elements("cell").Select(Describe));
@@ -80,7 +81,7 @@ namespace Mellavex.Tests {
   [Fact]
   public void CopyGeneratedBoldsSplitResultPhraseOnlyForArchiveTargets() {
    var italic = E("i");
-   var document = Part("document", E("body", E("p", Run("Sonuç: UZLAŞMA SAĞ"), Run("LANAMAMIŞTIR. Son", italic)), E("p", Run("Başka metin"))));
+   var document = Part("document", E("body", E("p", Run("Sonuç: UZLAŞMA SAĞ"), Run("LANAMAMIŞTIR. Son", italic)), E("p", Run("Başka metin")), E("p", E("hyperlink", Run("Karar ")), Run("EDİMLİ UZLAŞMA"))));
    var source = TestFiles.Word(Path.Combine(TestFiles.NewFolder(), "sonuc.docx"), document);
    var archive = Path.Combine(RuntimeHost.Root, "archive-" + Guid.NewGuid().ToString("N"));
    try {
@@ -89,7 +90,9 @@ namespace Mellavex.Tests {
     string Describe(XElement run) { var properties = run.Element(W + "rPr"); return run.Element(W + "t").Value + (properties?.Element(W + "b") != null ? "+b" : "") + (properties?.Element(W + "i") != null ? "+i" : ""); }
     var paragraphs = saved.Descendants(W + "p").ToArray();
     Assert.Equal(new[] { "Sonuç: ", "UZLAŞMA SAĞ+b", "LANAMAMIŞTIR+b+i", ". Son+i" }, paragraphs[0].Elements(W + "r").Select(Describe));
-    Assert.True(XNode.DeepEquals(document.Root.Element(W + "body").Elements().Last(), paragraphs[1]));
+    Assert.True(XNode.DeepEquals(document.Root.Element(W + "body").Elements().ElementAt(1), paragraphs[1]));
+    // Text in a hyperlink before the phrase counts for the offsets as for the match.
+    Assert.Equal(new[] { "Karar ", "EDİMLİ UZLAŞMA+b" }, paragraphs[2].Descendants(W + "r").Select(Describe));
    } finally { if (Directory.Exists(archive)) Directory.Delete(archive, true); }
    // A target inside temp/ is neither applied nor written.
    var untouched = TestFiles.Word(Path.Combine(TestFiles.NewFolder(), "sonuc.docx"), document); var before = File.ReadAllBytes(untouched);

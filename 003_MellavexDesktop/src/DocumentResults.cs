@@ -24,14 +24,15 @@ namespace Mellavex.Desktop
                 foreach (var paragraph in document.Descendants(Word + "p"))
                 {
                     // Matching runs on the whole paragraph so phrases split across runs are found;
-                    // position maps offsets onto each run.
+                    // position maps offsets onto each run, also runs inside hyperlinks, tracked
+                    // insertions and other wrappers, whose text the match counts too.
                     var text = string.Concat(paragraph.Descendants(Word + "t").Select(node => node.Value));
                     var matches = Regex.Matches(text,
                         @"UZLAŞMA SAĞLANAMAMIŞTIR|UZLAŞMA SAĞLANMIŞTIR|UZLAŞMA SAĞLANAMADI|UZLAŞMA SAĞLANDI|EDİMLİ UZLAŞMA|EDİMSİZ UZLAŞMA|Edimin türü\s*:|Edimin içeriği\s*:|Tarafların üzerinde anlaştıkları edimin yerine getirilme şekli ve zamanı\s*:",
                         RegexOptions.IgnoreCase);
                     if (matches.Count == 0) continue;
                     var position = 0;
-                    foreach (var run in paragraph.Elements(Word + "r").ToArray())
+                    foreach (var run in paragraph.Descendants(Word + "r").ToArray())
                     {
                         var runText = string.Concat(run.Elements(Word + "t").Select(node => node.Value));
                         var runStart = position;

@@ -105,6 +105,7 @@ namespace Mellavex.Desktop
             using (ZipArchive package = ZipFile.OpenRead(source))
             {
                 XDocument doc = Read(package, "word/document.xml");
+                if (doc == null) throw new InvalidDataException("Word belge gövdesi eksik.");
                 List<string> items = new List<string>();
                 if (doc.Descendants(Word + "vMerge").Any()) items.Add("Dikey hücre birleşimleri, ara kenarlıklar gizlenerek yaklaşık gösterilir; gerçek dikey birleştirme ve düşey hizalama doğrulanmamıştır.");
                 if (doc.Descendants(Word + "numPr").Any()) items.Add("Desteklenen liste numaraları metne dönüştürülür; UDF'de otomatik yeniden numaralandırma yapılmaz.");
@@ -148,6 +149,8 @@ namespace Mellavex.Desktop
         {
             if (source.Name == Word + "p") AddParagraph(source, target);
             else if (source.Name == Word + "tbl") AddTable(source, target);
+            // A block-level content control holds its paragraphs and tables in sdtContent.
+            else if (source.Name == Word + "sdt") foreach (XElement block in source.Elements(Word + "sdtContent").Elements()) AddBlock(block, target);
         }
 
         private void AddTable(XElement source, XElement target)
