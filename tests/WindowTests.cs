@@ -10,6 +10,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using Mellavex.Desktop;
 using UzlastirmaPro;
 using Xunit;
@@ -38,6 +39,11 @@ namespace Mellavex.Tests {
     Assert.Equal(new[] { "Teklif ve görüşme işlemleri:", "Rapor ve sonuç işlemleri:", "Süre ve talimat işlemleri:", "Mali ve diğer belgeler:" }, categories.Select(category => category.Substring(0, category.IndexOf(':') + 1)));
     Assert.Equal(new[] { 4, 2, 4, 3 }, categories.Select(category => category.Split('|').Length - 1));
     Assert.Contains("|Ek Süre Talebi (+20 gün)|", categories[2] + "|");
+    // A completed case's delivery card offers to reopen it, though each read of the engine's image gives a new object.
+    Workspace.Execute("UPDATE isler SET is_durum='Tamamlandı' WHERE is_id=1");
+    main.GetType().GetMethod("OpenCase", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(main, new object[] { 1 });
+    var delivery = Workspace.Find<PictureBox>(main, "pictureBox30"); using (var bitmap = new Bitmap(delivery.Width, delivery.Height)) delivery.DrawToBitmap(bitmap, delivery.ClientRectangle);
+    Assert.Equal("Dosyayı Yeniden Aç", delivery.AccessibleName);
    }
    using (var options = Joined(new Ayarlar())) Assert.Equal(new[] { "tabPage2", "tabPage4" }, CorporateUi.Descendants(options).OfType<TabControl>().Single().TabPages.Cast<TabPage>().Select(page => page.Name));
   }
@@ -176,6 +182,28 @@ namespace Mellavex.Tests {
    Assert.Contains("w:left=\"720\"", narrowed);
    Assert.Equal(File.ReadAllBytes(Path.Combine(RuntimeHost.Root, "FactoryTemplates", "uzlasma_teklif_formu.sbl")), File.ReadAllBytes(personal));
    Assert.Equal(narrowed, body(Directory.GetFiles(Path.GetDirectoryName(personal), "uzlasma_teklif_formu_1.docx.before-reset-*").Single()));
+  }
+
+  [Fact]
+  public void TemplateMarginsLayoutAndFontKeepTheOrderWordRequires() {
+   // A personal copy whose section has no page size or margins but has columns and a grid, and whose run is bold and coloured.
+   var W = TestFiles.W; var personal = Path.Combine(RuntimeHost.Root, "templateuser", "uzlasma_teklif_formu_1.docx"); var orders = new List<string>();
+   var run = new XElement(W + "r", new XElement(W + "rPr", new XElement(W + "b"), new XElement(W + "color", new XAttribute(W + "val", "C00000"))), new XElement(W + "t", "Teklif"));
+   var section = new XElement(W + "sectPr", new XElement(W + "type", new XAttribute(W + "val", "nextPage")), new XElement(W + "cols", new XAttribute(W + "space", "708")), new XElement(W + "docGrid", new XAttribute(W + "linePitch", "360")));
+   TestFiles.Word(personal, new XDocument(new XElement(W + "document", new XAttribute(XNamespace.Xmlns + "w", W), new XElement(W + "body", new XElement(W + "p", run), section))));
+   Action read = () => { using (var zip = ZipFile.OpenRead(personal)) { var document = XDocument.Load(zip.GetEntry("word/document.xml").Open()); orders.Add(string.Join(",", document.Descendants(W + "sectPr").Single().Elements().Select(item => item.Name.LocalName)) + "|" + string.Join(",", document.Descendants(W + "rPr").Single().Elements().Select(item => item.Name.LocalName))); } };
+   Workspace.Closing(form => form.Text.StartsWith("Şablon Ayarları") || form.Text == Brand.ProductName || form.Text == "Font", () => TemplateManager.Show(null), form => {
+    if (form.Text == Brand.ProductName) { Agree(form); return; }
+    // Mono's font dialog, answered with the font it offers.
+    if (form.Text == "Font") { form.Controls.OfType<Button>().Single(item => item.Text == "OK").PerformClick(); return; }
+    form.BeginInvoke((Action)delegate {
+     Func<string, Button> button = caption => CorporateUi.Descendants(form).OfType<Button>().Single(item => item.Text == caption);
+     form.Controls.OfType<ListView>().Single().Items.Cast<ListViewItem>().Single(item => item.Text == "Uzlaştırma Teklif Formu").Selected = true;
+     foreach (var caption in new[] { "Dar kenar boşlukları", "A4 sayfa düzeni", "Yazı tipi / punto" }) { button(caption).PerformClick(); read(); }
+     form.Close();
+    });
+   });
+   Assert.Equal(new[] { "type,pgMar,cols,docGrid|b,color", "type,pgSz,pgMar,cols,docGrid|b,color", "type,pgSz,pgMar,cols,docGrid|rFonts,b,color,sz" }, orders);
   }
  }
 }

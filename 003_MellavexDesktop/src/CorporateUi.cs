@@ -100,10 +100,11 @@ public static void Apply(Form form){if(Applied.Contains(form)) return;Applied.Ad
  /// </summary>
  static void PrepareTaskToolbar(Form form){Control main=Find(form,"panelana");if(main==null)return;FlowLayoutPanel toolbar=new FlowLayoutPanel{Name="MellavexTaskToolbar",Dock=DockStyle.Top,Height=42,Padding=new Padding(8,4,8,4),BackColor=Background,WrapContents=false};string[] names={"button19","button6","button7","button8","button9","button10"};string[] labels={"Tüm dosyalar","Devam eden görevler","Tamamlanan görevler","Mahkeme dosyaları","Savcılık dosyaları","Gelişmiş dosya arama"};ToolTip tips=new ToolTip();for(int i=0;i<names.Length;i++){Button button=Find(form,names[i]) as Button;if(button==null)continue;string label=labels[i];button.Size=new Size(34,32);button.Margin=new Padding(3,0,3,0);button.AccessibleName=label;tips.SetToolTip(button,label);Bitmap glyph=LineIcon(label,22,Brand.Navy);button.Paint+=delegate(object sender,PaintEventArgs args){args.Graphics.Clear(Color.White);args.Graphics.DrawImage(glyph,6,5);};button.Disposed+=delegate{glyph.Dispose();};toolbar.Controls.Add(button);}Control search=Find(form,"textBox1");if(search!=null){search.Width=260;search.Margin=new Padding(8,4,0,0);toolbar.Controls.Add(search);search.Visible=false;}main.Controls.Add(toolbar);Control date=Find(form,"label1");if(date!=null)date.Top=92;form.Disposed+=delegate{tips.Dispose();};}
  /// <summary>
- /// Each item calls a private handler on the form by name, with the file button as sender. The
- /// named method must exist, or the click throws.
+ /// Each item calls the private click handler of its button on panel20 (button12 new case, button13
+ /// case search) by name, with the file button as sender. The named method must exist, or the
+ /// click throws.
  /// </summary>
- static void PrepareFileMenu(Form form){Button file=Find(form,"button3") as Button;if(file==null)return;ContextMenuStrip menu=new ContextMenuStrip();string[] labels={"Yeni Dosya","Dosya Ara"},handlers={"button3_Click","button13_Click"};for(int i=0;i<labels.Length;i++){string handler=handlers[i];ToolStripMenuItem item=new ToolStripMenuItem(labels[i]);item.Click+=delegate{form.GetType().GetMethod(handler,BindingFlags.Instance|BindingFlags.NonPublic).Invoke(form,new object[]{file,EventArgs.Empty});};menu.Items.Add(item);}StyleMenu(menu);file.Click+=delegate{Control right=Find(form,"panel20");if(right!=null)right.Visible=false;menu.Show(file,new Point(file.Width,0));};form.Disposed+=delegate{menu.Dispose();};}
+ static void PrepareFileMenu(Form form){Button file=Find(form,"button3") as Button;if(file==null)return;ContextMenuStrip menu=new ContextMenuStrip();string[] labels={"Yeni Dosya","Dosya Ara"},handlers={"button12_Click","button13_Click"};for(int i=0;i<labels.Length;i++){string handler=handlers[i];ToolStripMenuItem item=new ToolStripMenuItem(labels[i]);item.Click+=delegate{form.GetType().GetMethod(handler,BindingFlags.Instance|BindingFlags.NonPublic).Invoke(form,new object[]{file,EventArgs.Empty});};menu.Items.Add(item);}StyleMenu(menu);file.Click+=delegate{Control right=Find(form,"panel20");if(right!=null)right.Visible=false;menu.Show(file,new Point(file.Width,0));};form.Disposed+=delegate{menu.Dispose();};}
  /// <summary>
  /// Header text is lower-cased with tr-TR so Turkish capitals match the keywords. Header cells
  /// (index -1) are skipped. A remaining-days value of 0 or less turns red, 1–7 turns amber. Amounts
@@ -209,13 +210,15 @@ static void AddSearch(Form main)
  foreach(string name in add.Concat(edit)){PictureBox picture=Find(form,name) as PictureBox;if(picture==null)continue;bool isAdd=add.Contains(name);picture.AccessibleName=isAdd?"Ekle":"Düzenle";Image icon=LineIcon(isAdd?"Ekle":"Düzenle",24,Brand.Navy);picture.Paint+=delegate(object sender,PaintEventArgs args){args.Graphics.Clear(Background);args.Graphics.DrawImage(icon,(picture.Width-24)/2,(picture.Height-24)/2);};picture.Disposed+=delegate{icon.Dispose();};}
  Type resourceType=form.GetType().Assembly.GetType("UzlastirmaPro.Properties.Resources");
  PropertyInfo reopenImageProperty=resourceType==null?null:resourceType.GetProperty("dosyayiyenidenac",BindingFlags.Static|BindingFlags.Public|BindingFlags.NonPublic);
- Image reopenImage=reopenImageProperty==null?null:reopenImageProperty.GetValue(null,null) as Image;
+ byte[] reopenImage=ImageBytes(reopenImageProperty==null?null:reopenImageProperty.GetValue(null,null) as Image);
  foreach(string name in new[]{"pictureBox29","pictureBox30"}){PictureBox picture=Find(form,name) as PictureBox;
-  // Picture 30 shows the reopen caption only while its Image is the same object as the resource
-  // image. Otherwise it shows the delivery caption, chosen again on every paint.
-  if(picture!=null)picture.Paint+=delegate(object sender,PaintEventArgs args){string text=picture.Name=="pictureBox29"?"Evrak Ekle":reopenImage!=null && ReferenceEquals(picture.Image,reopenImage)?"Dosyayı Yeniden Aç":"Dosyayı Teslim Et";args.Graphics.Clear(Brand.Teal);using(Font font=new Font("Segoe UI",11f,FontStyle.Bold))TextRenderer.DrawText(args.Graphics,text,font,picture.ClientRectangle,Color.White,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter|TextFormatFlags.EndEllipsis);picture.AccessibleName=text;};}
+  // Picture 30 shows the reopen caption only while its Image holds the same bytes as the resource
+  // image: each read of a resource gives a new object. Otherwise it shows the delivery caption,
+  // chosen again on every paint.
+  if(picture!=null)picture.Paint+=delegate(object sender,PaintEventArgs args){string text=picture.Name=="pictureBox29"?"Evrak Ekle":reopenImage!=null && picture.Image!=null && reopenImage.SequenceEqual(ImageBytes(picture.Image))?"Dosyayı Yeniden Aç":"Dosyayı Teslim Et";args.Graphics.Clear(Brand.Teal);using(Font font=new Font("Segoe UI",11f,FontStyle.Bold))TextRenderer.DrawText(args.Graphics,text,font,picture.ClientRectangle,Color.White,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter|TextFormatFlags.EndEllipsis);picture.AccessibleName=text;};}
  Control information=Find(form,"panel8");
  if(information!=null){information.BackgroundImage=null;information.BackColor=Brand.Navy;information.Paint+=delegate(object sender,PaintEventArgs args){args.Graphics.Clear(Brand.Navy);using(Font font=new Font("Segoe UI",9.5f,FontStyle.Bold))TextRenderer.DrawText(args.Graphics,"Dosya Bilgileri",font,new Rectangle(8,0,Math.Max(50,information.Width-120),information.Height),Color.White,TextFormatFlags.VerticalCenter|TextFormatFlags.EndEllipsis);};}}
+ static byte[] ImageBytes(Image image){return image==null?null:(byte[])new ImageConverter().ConvertTo(image,typeof(byte[]));}
  /// <summary>
  /// Shapes are drawn on a 32-unit grid and scaled, e.g. size 20 gives a 0.625 scale. The first
  /// matching test wins, so "Dosya Ara" gets the search glyph before the folder test. Unmatched text

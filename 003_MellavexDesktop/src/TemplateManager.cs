@@ -163,7 +163,7 @@ namespace Mellavex.Desktop {
               // single value.
               properties.Elements(ns + "rFonts").Remove(); properties.Elements(ns + "sz").Remove();
               properties.Elements(ns + "szCs").Remove();
-              properties.Add(new XElement(ns + "rFonts",
+              AddInOrder(properties, RunPropertyOrder, new XElement(ns + "rFonts",
                 new XAttribute(ns + "ascii", font.Font.Name), new XAttribute(ns + "hAnsi", font.Font.Name)),
                 new XElement(ns + "sz", new XAttribute(ns + "val", Math.Round(font.Font.SizeInPoints * 2f))));
             }
@@ -181,7 +181,7 @@ namespace Mellavex.Desktop {
           XNamespace ns = Word;
           // Templates may contain several sections. Orientation and page size remain unchanged.
           foreach (var section in document.Descendants(ns + "sectPr")) {
-            var margin = section.Element(ns + "pgMar"); if (margin == null) { margin = new XElement(ns + "pgMar"); section.Add(margin); }
+            var margin = section.Element(ns + "pgMar"); if (margin == null) { margin = new XElement(ns + "pgMar"); AddInOrder(section, SectionPropertyOrder, margin); }
             // 720 twips is 0.5 in, the 1.27 cm named in the prompt.
             foreach (var edge in new[] { "left", "right", "top", "bottom" }) margin.SetAttributeValue(ns + edge, "720");
           }
@@ -198,7 +198,7 @@ namespace Mellavex.Desktop {
             section.Elements(ns + "pgSz").Remove(); section.Elements(ns + "pgMar").Remove();
             // 11906 × 16838 twips is A4 (210 × 297 mm) in portrait; 1417 twips is about 2.5 cm,
             // and 708 about 1.25 cm for header and footer.
-            section.Add(new XElement(ns + "pgSz", new XAttribute(ns + "w", "11906"), new XAttribute(ns + "h", "16838")),
+            AddInOrder(section, SectionPropertyOrder, new XElement(ns + "pgSz", new XAttribute(ns + "w", "11906"), new XAttribute(ns + "h", "16838")),
               new XElement(ns + "pgMar", new XAttribute(ns + "top", "1417"), new XAttribute(ns + "bottom", "1417"),
               new XAttribute(ns + "left", "1417"), new XAttribute(ns + "right", "1417"),
               new XAttribute(ns + "header", "708"), new XAttribute(ns + "footer", "708"), new XAttribute(ns + "gutter", "0")));
@@ -265,7 +265,8 @@ namespace Mellavex.Desktop {
       // Watcher events arrive on pool threads, hence the lock. The set collapses repeated events
       // for the same file.
       FileSystemEventHandler watcherChanged = (sender, args) => { lock (changedPaths) changedPaths.Add(args.FullPath); };
-      watcher.Changed += watcherChanged; watcher.Created += watcherChanged;
+      // An editor that saves through a temporary file renamed onto the template raises Renamed.
+      watcher.Changed += watcherChanged; watcher.Created += watcherChanged; watcher.Renamed += (sender, args) => watcherChanged(sender, args);
       validationTimer.Tick += (sender, args) => {
         string[] changed; lock (changedPaths) { changed = changedPaths.ToArray(); changedPaths.Clear(); }
         foreach (var info in list.Items.Cast<ListViewItem>().Select(item => (TemplateInfo)item.Tag)) {
@@ -365,6 +366,21 @@ namespace Mellavex.Desktop {
     /// WordprocessingML main namespace used for every Word element and attribute edited here.
     /// </summary>
     private static readonly XNamespace Word = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+    /// <summary>
+    /// The order WordprocessingML requires of the children of run properties (rPr) and section
+    /// properties (sectPr).
+    /// </summary>
+    private static readonly string[] RunPropertyOrder = { "rStyle", "rFonts", "b", "bCs", "i", "iCs", "caps", "smallCaps", "strike", "dstrike", "outline", "shadow", "emboss", "imprint", "noProof", "snapToGrid", "vanish", "webHidden", "color", "spacing", "w", "kern", "position", "sz", "szCs", "highlight", "u", "effect", "bdr", "shd", "fitText", "vertAlign", "rtl", "cs", "em", "lang", "eastAsianLayout", "specVanish", "oMath", "rPrChange" },
+      SectionPropertyOrder = { "headerReference", "footerReference", "footnotePr", "endnotePr", "type", "pgSz", "pgMar", "paperSrc", "pgBorders", "lnNumType", "pgNumType", "cols", "formProt", "vAlign", "noEndnote", "titlePg", "textDirection", "bidi", "rtlGutter", "docGrid", "printerSettings", "sectPrChange" };
+    /// <summary>
+    /// Inserts each child before the first sibling that the order puts after it, else at the end.
+    /// </summary>
+    private static void AddInOrder(XElement parent, string[] order, params XElement[] children) {
+      foreach (var child in children) {
+        var next = parent.Elements().FirstOrDefault(sibling => Array.IndexOf(order, sibling.Name.LocalName) > Array.IndexOf(order, child.Name.LocalName));
+        if (next == null) parent.Add(child); else next.AddBeforeSelf(child);
+      }
+    }
     /// <summary>
     /// Applies an in-place edit to word/document.xml only; headers, footers and other parts stay
     /// untouched.

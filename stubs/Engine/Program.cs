@@ -103,12 +103,11 @@ namespace UzlastirmaPro {
 
 namespace UzlastirmaPro.Properties {
  /// <summary>
- /// The engine's image that the layer compares the delivery picture with: a blank placeholder, the
- /// same object on every read.
+ /// The engine's image that the layer compares the delivery picture with: a blank placeholder, a
+ /// new object on every read, as a resource manager gives it.
  /// </summary>
  internal static class Resources {
-  static readonly System.Drawing.Bitmap reopen = new System.Drawing.Bitmap(1, 1);
-  internal static System.Drawing.Bitmap dosyayiyenidenac { get { return reopen; } }
+  internal static System.Drawing.Bitmap dosyayiyenidenac { get { return new System.Drawing.Bitmap(1, 1); } }
  }
 
  /// <summary>
