@@ -73,27 +73,32 @@ public static class DocumentExportService
         // output file.
         var working = Path.Combine(RuntimeHost.Root, "temp", "export-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(working);
-        var output = Path.Combine(working, "document" + extension);
-        if (extension == ".docx") File.Copy(source, output);
-        else if (extension == ".udf") WriteUdf(source, output);
-        else ConvertPdf(source, output);
-
-        // A missing or zero-length result is treated as a failed conversion before anything
-        // reaches the destination.
-        if (!File.Exists(output) || new FileInfo(output).Length == 0L)
-            throw new IOException("Çıktı dosyası oluşmadı.");
-
-        // The pending copy sits beside the target so the Replace or Move stays on one volume. An
-        // existing target is swapped with File.Replace, and its old contents are kept as
-        // "<target>.previous".
-        var pending = target + "." + Guid.NewGuid().ToString("N") + ".pending";
-        File.Copy(output, pending);
-        if (File.Exists(target))
+        // The working folder is removed when the export ends, whether it succeeds or fails.
+        try
         {
-            File.Replace(pending, target, target + ".previous");
-            return;
+            var output = Path.Combine(working, "document" + extension);
+            if (extension == ".docx") File.Copy(source, output);
+            else if (extension == ".udf") WriteUdf(source, output);
+            else ConvertPdf(source, output);
+
+            // A missing or zero-length result is treated as a failed conversion before anything
+            // reaches the destination.
+            if (!File.Exists(output) || new FileInfo(output).Length == 0L)
+                throw new IOException("Çıktı dosyası oluşmadı.");
+
+            // The pending copy sits beside the target so the Replace or Move stays on one volume.
+            // An existing target is swapped with File.Replace, and its old contents are kept as
+            // "<target>.previous".
+            var pending = target + "." + Guid.NewGuid().ToString("N") + ".pending";
+            File.Copy(output, pending);
+            if (File.Exists(target))
+            {
+                File.Replace(pending, target, target + ".previous");
+                return;
+            }
+            File.Move(pending, target);
         }
-        File.Move(pending, target);
+        finally { Directory.Delete(working, true); }
     }
 
     /// <summary>

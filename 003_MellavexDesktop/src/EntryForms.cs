@@ -43,8 +43,9 @@ public static class EntryForms {
         // The entry is removed on dispose so the static dictionary does not keep closed forms
         // alive.
         Parties.Add(form, state); form.Disposed += delegate { state.Errors.Dispose(); Parties.Remove(form); };
-        // Filters typed keys only in T.C. mode. Control keys such as backspace still pass.
-        identity.MaxLength = 11; identity.KeyPress += delegate(object sender, KeyPressEventArgs args) { if (state.IdentityKind.SelectedIndex == 0 && !char.IsControl(args.KeyChar) && (args.KeyChar < '0' || args.KeyChar > '9')) args.Handled = true; };
+        // Filters typed keys only in T.C. mode. Control keys such as backspace still pass. The
+        // length limit follows the starting mode, as on every mode change below.
+        identity.MaxLength = state.IdentityKind.SelectedIndex == 0 ? 11 : 40; identity.KeyPress += delegate(object sender, KeyPressEventArgs args) { if (state.IdentityKind.SelectedIndex == 0 && !char.IsControl(args.KeyChar) && (args.KeyChar < '0' || args.KeyChar > '9')) args.Handled = true; };
         state.IdentityKind.SelectedIndexChanged += delegate {
             // 40 matches the length limit ValidateParty applies in the non-T.C. modes.
             identity.MaxLength = state.IdentityKind.SelectedIndex == 0 ? 11 : 40; identity.ReadOnly = state.IdentityKind.SelectedIndex == 2;
