@@ -26,12 +26,12 @@ sealed class CorporateMenuColors:ProfessionalColorTable{public override Color Me
 /// Marks the form before styling so a second call returns at once. Context menus are components,
 /// not children, so they are found through the form's fields instead of Descendants.
 /// </summary>
-public static void Apply(Form form){if(Applied.Contains(form)) return;Applied.Add(form);form.Disposed+=delegate{foreach(Control control in Descendants(form).ToArray()) Applied.Remove(control);Applied.Remove(form);};form.BackColor=Background;foreach(Control control in Descendants(form).ToArray())Style(control);foreach(FieldInfo menu in form.GetType().GetFields(BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic)){ContextMenuStrip strip=menu.GetValue(form) as ContextMenuStrip;if(strip!=null)StyleMenu(strip);}if(form.GetType().Name=="YeniTaraf")EntryForms.PrepareParty(form);if(form.GetType().Name=="YeniDosya")EntryForms.PrepareCase(form);if(form.GetType().Name!="islistesi" && form.GetType().Name!="YeniTaraf" && form.GetType().Name!="YeniDosya"){Control header=Find(form,"label1");if(header!=null && header.Parent!=null && header.Parent.Height<100){header.Parent.BackColor=Brand.Navy;header.BackColor=Brand.Navy;header.ForeColor=Color.White;}}if(form.GetType().Name=="UzlastirmaTeklifFormu"){Button open=Find(form,"button4") as Button;if(open!=null)open.Text="Belgeyi Aç";}
+public static void Apply(Form form){if(Applied.Contains(form)) return;Applied.Add(form);form.Disposed+=delegate{foreach(Control control in Descendants(form).ToArray()) Applied.Remove(control);Applied.Remove(form);};form.BackColor=Background;foreach(Control control in Descendants(form).ToArray())Style(control);foreach(FieldInfo field in form.GetType().GetFields(BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic)){ContextMenuStrip strip=field.GetValue(form) as ContextMenuStrip;if(strip!=null)StyleMenu(strip);}if(form.GetType().Name=="YeniTaraf")EntryForms.PrepareParty(form);if(form.GetType().Name=="YeniDosya")EntryForms.PrepareCase(form);if(form.GetType().Name!="islistesi" && form.GetType().Name!="YeniTaraf" && form.GetType().Name!="YeniDosya"){Control header=Find(form,"label1");if(header!=null && header.Parent!=null && header.Parent.Height<100){header.Parent.BackColor=Brand.Navy;header.BackColor=Brand.Navy;header.ForeColor=Color.White;}}if(form.GetType().Name=="UzlastirmaTeklifFormu"){Button open=Find(form,"button4") as Button;if(open!=null)open.Text="Belgeyi Aç";}
  if(form.GetType().Name=="Ayarlar"){TabControl tabs=Descendants(form).OfType<TabControl>().FirstOrDefault();
- if(tabs!=null){TabPage[] exact=tabs.TabPages.Cast<TabPage>().Where(page=>page.Name=="tabPage1" || page.Name=="tabPage3" || page.Name=="tabPage5" || page.Name=="tabPage6").ToArray();
+ if(tabs!=null){TabPage[] removedPages=tabs.TabPages.Cast<TabPage>().Where(page=>page.Name=="tabPage1" || page.Name=="tabPage3" || page.Name=="tabPage5" || page.Name=="tabPage6").ToArray();
  // Removed pages leave the control tree, so the form would no longer dispose them. Disposal is
  // tied to the form instead. page is declared inside the loop, so each handler holds its own page.
- for(int i=0;i<exact.Length;i++){TabPage page=exact[i];tabs.TabPages.Remove(page);form.Disposed+=delegate{page.Dispose();};}
+ for(int i=0;i<removedPages.Length;i++){TabPage page=removedPages[i];tabs.TabPages.Remove(page);form.Disposed+=delegate{page.Dispose();};}
  if(tabs.TabPages.Count>0) tabs.SelectedIndex=0;}}
  // Moves the navigation panel to the form root and docks it left. AutoScrollMinSize 440 covers the
  // lowest buttons: the fifth large button ends at 6+4*78+76=394 and the small ones span 406–434.
@@ -87,7 +87,7 @@ public static void Apply(Form form){if(Applied.Contains(form)) return;Applied.Ad
  detail.Controls.Add(layout);layout.BringToFront();
  // Showing the notification detail hides the case detail, so the two never overlap. The download
  // progress panel is centred, e.g. 300 wide in 900 gives Left 300.
- Control progress=Find(detail,"panelEvraklarIndiriliyor");detail.VisibleChanged+=delegate{if(!detail.Visible)return;Control json=Find(form,"paneldosya");if(json!=null)json.Visible=false;detail.BringToFront();};if(progress!=null)progress.VisibleChanged+=delegate{if(progress.Visible){progress.Left=Math.Max(0,(detail.Width-progress.Width)/2);progress.Top=Math.Max(0,(detail.Height-progress.Height)/2);progress.BringToFront();}};}
+ Control progress=Find(detail,"panelEvraklarIndiriliyor");detail.VisibleChanged+=delegate{if(!detail.Visible)return;Control caseDetail=Find(form,"paneldosya");if(caseDetail!=null)caseDetail.Visible=false;detail.BringToFront();};if(progress!=null)progress.VisibleChanged+=delegate{if(progress.Visible){progress.Left=Math.Max(0,(detail.Width-progress.Width)/2);progress.Top=Math.Max(0,(detail.Height-progress.Height)/2);progress.BringToFront();}};}
  /// <summary>
  /// PerformClick raises Click only when the button can be selected, so nothing happens if it is
  /// hidden or disabled.
@@ -200,11 +200,11 @@ static void AddSearch(Form main)
  {"pictureBox22","Teklif Aşamasında Ret"},{"pictureBox28","Diğer Evraklar"},{"pictureBox33","Diğer Evraklar"},
  {"pictureBox25","Posta Listesi"},{"pictureBox40","Davet Mektupları"},{"pictureBox36","Teklif Formları"},
  {"pictureBox27","Tebligatlar"}};
- foreach(KeyValuePair<string,string> pair in headings){PictureBox label=Find(form,pair.Key) as PictureBox;
+ foreach(KeyValuePair<string,string> pair in headings){PictureBox heading=Find(form,pair.Key) as PictureBox;
   // The bitmap takes the picture box's current size. A zero width or height throws, and later
   // resizes do not redraw the text.
-  if(label==null)continue;Bitmap bitmap=new Bitmap(label.Width,label.Height);using(Graphics g=Graphics.FromImage(bitmap))using(Font font=new Font("Segoe UI",11f,FontStyle.Bold))using(Brush brush=new SolidBrush(Brand.Navy)){g.Clear(Background);g.DrawString(pair.Value,font,brush,new RectangleF(4,4,bitmap.Width-8,bitmap.Height-4));}
-  label.Image=bitmap;label.AccessibleName=pair.Value;label.SizeMode=PictureBoxSizeMode.Normal;label.Disposed+=delegate{bitmap.Dispose();};}
+  if(heading==null)continue;Bitmap bitmap=new Bitmap(heading.Width,heading.Height);using(Graphics g=Graphics.FromImage(bitmap))using(Font font=new Font("Segoe UI",11f,FontStyle.Bold))using(Brush brush=new SolidBrush(Brand.Navy)){g.Clear(Background);g.DrawString(pair.Value,font,brush,new RectangleF(4,4,bitmap.Width-8,bitmap.Height-4));}
+  heading.Image=bitmap;heading.AccessibleName=pair.Value;heading.SizeMode=PictureBoxSizeMode.Normal;heading.Disposed+=delegate{bitmap.Dispose();};}
  string[] add={"pictureBox6","pictureBox12","pictureBox15","pictureBox19","pictureBox9","pictureBox21","pictureBox26","pictureBox32"};
  string[] edit={"pictureBox7","pictureBox11","pictureBox14","pictureBox18","pictureBox8","pictureBox4","pictureBox31"};
  foreach(string name in add.Concat(edit)){PictureBox picture=Find(form,name) as PictureBox;if(picture==null)continue;bool isAdd=add.Contains(name);picture.AccessibleName=isAdd?"Ekle":"Düzenle";Image icon=LineIcon(isAdd?"Ekle":"Düzenle",24,Brand.Navy);picture.Paint+=delegate(object sender,PaintEventArgs args){args.Graphics.Clear(Background);args.Graphics.DrawImage(icon,(picture.Width-24)/2,(picture.Height-24)/2);};picture.Disposed+=delegate{icon.Dispose();};}

@@ -69,7 +69,7 @@ public static class EntryForms {
                 var list = new CheckedListBox { Dock = DockStyle.Fill, CheckOnClick = true, Font = new Font("Segoe UI", 11F) };
                 // An item is pre-checked if it equals the whole role text or any comma-separated
                 // part of it.
-                foreach (var item in primary.Items.Cast<string>().Where(item => !item.Contains(","))) list.Items.Add(item, string.Equals(item.ToString(), role.Text, StringComparison.CurrentCultureIgnoreCase) || role.Text.Split(',').Any(part => string.Equals(part.Trim(), item.ToString(), StringComparison.CurrentCultureIgnoreCase)));
+                foreach (var item in primary.Items.Cast<string>().Where(item => !item.Contains(","))) list.Items.Add(item, string.Equals(item, role.Text, StringComparison.CurrentCultureIgnoreCase) || role.Text.Split(',').Any(part => string.Equals(part.Trim(), item, StringComparison.CurrentCultureIgnoreCase)));
                 var ok = new Button { Dock = DockStyle.Bottom, Text = "Seçimi uygula", Height = 40, DialogResult = DialogResult.OK, BackColor = Brand.Teal, ForeColor = Color.White };
                 chooser.Controls.Add(list); chooser.Controls.Add(ok); chooser.AcceptButton = ok;
                 // Selecting the joined value writes it to the role box through the combo handler.
@@ -158,7 +158,7 @@ public static class EntryForms {
         if (!valid && showMessage) { UiNotice.ShowLegacy(null, message, "Kimlik bilgisi", MessageBoxButtons.OK, MessageBoxIcon.Exclamation); identity.Focus(); }
         return valid;
     }
-    #region D6 yeni dosya
+    #region yeni dosya
     public static void PrepareCase(Form form) {
         var fields = new List<KeyValuePair<string, Control>>();
         Add(fields, "Dosyanın geldiği birim", Group(form, "checkBox2", "checkBox1"));
@@ -191,11 +191,11 @@ public static class EntryForms {
         if (court != null && courtName != null) { court.CheckedChanged += delegate { courtName.Enabled = court.Checked; }; courtName.Enabled = court.Checked; }
     }
 
-    private static FlowLayoutPanel Group(Form f, params string[] names) {
+    private static FlowLayoutPanel Group(Form form, params string[] names) {
         var row = new FlowLayoutPanel { AutoSize = true, WrapContents = true, MinimumSize = new Size(200, 36), Margin = new Padding(0) };
         // Found controls are moved into the flow panel. The panel is returned even when empty, so
         // its row still appears.
-        foreach (string name in names) { Control control = CorporateUi.Find(f, name); if (control != null) { control.AutoSize = true; control.Visible = true; row.Controls.Add(control); } }
+        foreach (string name in names) { Control control = CorporateUi.Find(form, name); if (control != null) { control.AutoSize = true; control.Visible = true; row.Controls.Add(control); } }
         return row;
     }
 
@@ -219,7 +219,7 @@ public static class EntryForms {
             pair.Value.Visible = true; pair.Value.Dock = DockStyle.Fill; pair.Value.Anchor = AnchorStyles.Left | AnchorStyles.Right; pair.Value.Margin = new Padding(0, 7, 12, 7); pair.Value.TabIndex = tab; label.TabStop = false;
             pair.Value.Font = new Font("Segoe UI", 10); CorporateUi.Style(pair.Value);
             // Multiline boxes are clamped to 64–100: 40 becomes 64, 150 becomes 100.
-            var text = pair.Value as TextBox; if (text != null && text.Multiline) text.Height = Math.Max(64, Math.Min(100, text.Height));
+            var box = pair.Value as TextBox; if (box != null && box.Multiline) box.Height = Math.Max(64, Math.Min(100, box.Height));
             table.RowStyles.Add(new RowStyle(SizeType.AutoSize)); table.Controls.Add(label, 0, tab); table.Controls.Add(pair.Value, 1, tab); tab += 1;
         }
         panel.Controls.Add(table);
