@@ -34,10 +34,10 @@ namespace Mellavex.Desktop {
     using(var dialog=new FolderBrowserDialog{Description="Arşiv belgelerinin saklanacağı klasörü seçiniz. Seçiminiz siz değiştirene kadar korunur.",SelectedPath=Directory.Exists(Root)?Root:Environment.GetFolderPath(Environment.SpecialFolder.Personal)}){
       if(dialog.ShowDialog(owner)!=DialogResult.OK)return false;
       bool transfer=false;
-      var relationship=Path.GetFullPath(dialog.SelectedPath).TrimEnd('\\');
+      var selectedPath=Path.GetFullPath(dialog.SelectedPath).TrimEnd('\\');
       // The move question is asked only when the folder really changes and the old archive holds
       // at least one file.
-      if(!string.Equals(relationship,Root.TrimEnd('\\'),StringComparison.OrdinalIgnoreCase)&&Directory.Exists(Root)&&Directory.EnumerateFiles(Root,"*",SearchOption.AllDirectories).Any()){
+      if(!string.Equals(selectedPath,Root.TrimEnd('\\'),StringComparison.OrdinalIgnoreCase)&&Directory.Exists(Root)&&Directory.EnumerateFiles(Root,"*",SearchOption.AllDirectories).Any()){
         var answer=UiNotice.Show(owner,"Tüm arşivi seçtiğiniz klasöre taşımak ister misiniz?\n\nEvet: dosyalar doğrulanarak aktarılır; eski konum geri dönüş kopyası olarak korunur.\nHayır: eski arşiv yerinde kalır, yeni belgeler yeni konuma kaydedilir.","Arşiv konumu",MessageBoxButtons.YesNoCancel,MessageBoxIcon.Question);
         if(answer==DialogResult.Cancel)return false;transfer=answer==DialogResult.Yes;
       }
@@ -63,7 +63,7 @@ namespace Mellavex.Desktop {
     // The first pass checks every file before anything is copied. A same-named file in the target
     // is accepted only if its SHA-256 matches, so rerunning after an interrupted move resumes
     // instead of failing.
-    foreach(var source in sources){if((File.GetAttributes(source)&FileAttributes.ReparsePoint)!=0||HasReparseParent(source,sourceRoot))throw new IOException("Arşivde bağlantı içeren yol var; güvenli aktarım durduruldu.");var sibling=Path.Combine(target,source.Substring(sourceRoot.Length+1));if(File.Exists(sibling)&&Hash(source)!=Hash(sibling))throw new IOException("Hedefte farklı içerikli aynı adlı dosya var. Boş bir arşiv klasörü seçiniz.");}
+    foreach(var source in sources){if((File.GetAttributes(source)&FileAttributes.ReparsePoint)!=0||HasReparseParent(source,sourceRoot))throw new IOException("Arşivde bağlantı içeren yol var; güvenli aktarım durduruldu.");var destinationFile=Path.Combine(target,source.Substring(sourceRoot.Length+1));if(File.Exists(destinationFile)&&Hash(source)!=Hash(destinationFile))throw new IOException("Hedefte farklı içerikli aynı adlı dosya var. Boş bir arşiv klasörü seçiniz.");}
     foreach(var source in sources){var destinationFile=Path.Combine(target,source.Substring(sourceRoot.Length+1));
       // An existing destination file is skipped here because the first pass already proved it
       // identical. AtomicCopy handles only missing ones.

@@ -517,9 +517,9 @@ namespace Mellavex.Desktop
                     // previous-1, so they never collide.
                     if (File.Exists(output.Target))
                     {
-                        string original = Path.Combine(work, "previous-" + rollback.Count);
-                        File.Copy(output.Target, original);
-                        rollback.Add(output.Target, original);
+                        string backup = Path.Combine(work, "previous-" + rollback.Count);
+                        File.Copy(output.Target, backup);
+                        rollback.Add(output.Target, backup);
                     }
                     if (options.KeepExisting) PublishNew(output.Source, output.Target);
                     else DocumentActions.AtomicCopy(output.Source, output.Target);

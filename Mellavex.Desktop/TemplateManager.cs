@@ -112,19 +112,19 @@ namespace Mellavex.Desktop {
       };
       Func<TemplateInfo> selected = () => {
         if (list.SelectedItems.Count == 0) throw new InvalidOperationException("Önce bir şablon seçin.");
-        return ((TemplateInfo)list.SelectedItems[0].Tag);
+        return (TemplateInfo)list.SelectedItems[0].Tag;
       };
       // Every toolbar action runs inside this wrapper, so failures are logged and shown instead of
       // escaping the click handler.
       Action<string, Action> button = (caption, action) => {
-        var click = new Button { Text = caption, AutoSize = true, Height = 32, FlatStyle = FlatStyle.Flat };
-        click.Click += (sender, args) => {
+        var toolbarButton = new Button { Text = caption, AutoSize = true, Height = 32, FlatStyle = FlatStyle.Flat };
+        toolbarButton.Click += (sender, args) => {
           try { action(); } catch (Exception exception) {
             RuntimeHost.RecordError(exception); UiNotice.Show(dialog, exception.Message, "Şablon işlemi",
               MessageBoxButtons.OK, MessageBoxIcon.Warning);
           }
         };
-        toolbar.Controls.Add(click);
+        toolbar.Controls.Add(toolbarButton);
       };
 
       Action editSelected = () => {
@@ -149,11 +149,10 @@ namespace Mellavex.Desktop {
       button("Yazı tipi / punto", () => {
         var info = selected(); EnsureEditable(info);
         if (info.Extension != "docx") throw new NotSupportedException("Excel yazı tipi düzenlemesi için Düzenle düğmesini kullanın.");
-        Action<XDocument> apply = null;
-        using (var font = new FontDialog { Font = new Font("Times New Roman", 12f) })
-        if (font.ShowDialog(dialog) == DialogResult.OK) {
+        using (var fontDialog = new FontDialog { Font = new Font("Times New Roman", 12f) })
+        if (fontDialog.ShowDialog(dialog) == DialogResult.OK) {
           var path = info.UserPath; XNamespace ns = Word;
-          if (apply == null) apply = document => {
+          Action<XDocument> apply = document => {
             // Replace run-property fonts/sizes in every run of the main document part.
             foreach (var run in document.Descendants(ns + "r")) {
               var properties = run.Element(ns + "rPr");
@@ -164,8 +163,8 @@ namespace Mellavex.Desktop {
               properties.Elements(ns + "rFonts").Remove(); properties.Elements(ns + "sz").Remove();
               properties.Elements(ns + "szCs").Remove();
               AddInOrder(properties, RunPropertyOrder, new XElement(ns + "rFonts",
-                new XAttribute(ns + "ascii", font.Font.Name), new XAttribute(ns + "hAnsi", font.Font.Name)),
-                new XElement(ns + "sz", new XAttribute(ns + "val", Math.Round(font.Font.SizeInPoints * 2f))));
+                new XAttribute(ns + "ascii", fontDialog.Font.Name), new XAttribute(ns + "hAnsi", fontDialog.Font.Name)),
+                new XElement(ns + "sz", new XAttribute(ns + "val", Math.Round(fontDialog.Font.SizeInPoints * 2f))));
             }
           };
           MutateWord(path, apply);

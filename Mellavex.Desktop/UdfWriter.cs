@@ -27,11 +27,11 @@ namespace Mellavex.Desktop
             {
                 doc = Read(package, "word/document.xml");
                 numbering = Read(package, "word/numbering.xml");
-                XDocument style = Read(package, "word/styles.xml");
-                if (style != null)
+                XDocument styleDocument = Read(package, "word/styles.xml");
+                if (styleDocument != null)
                 {
-                    defaults = style.Root.Element(Word + "docDefaults");
-                    foreach (XElement item in style.Root.Elements(Word + "style"))
+                    defaults = styleDocument.Root.Element(Word + "docDefaults");
+                    foreach (XElement item in styleDocument.Root.Elements(Word + "style"))
                     {
                         string id = (string)item.Attribute(Word + "styleId");
                         // When a styleId repeats, the last definition wins.
@@ -171,21 +171,21 @@ namespace Mellavex.Desktop
                 XElement[] cells = rows[rowIndex].Elements(Word + "tc").ToArray();
                 XElement rowProperties = rows[rowIndex].Element(Word + "trPr");
                 // gridBefore skips leading grid columns, so the first cell starts further right.
-                int column = (int)Number(rowProperties == null ? null : rows[rowIndex].Element(Word + "trPr").Element(Word + "gridBefore"), "val", 0);
+                int column = (int)Number(rowProperties == null ? null : rowProperties.Element(Word + "gridBefore"), "val", 0);
                 for (int cellIndex = 0; cellIndex < cells.Length; cellIndex++)
                 {
                     XElement cell = cells[cellIndex];
-                    XElement props2 = cell.Element(Word + "tcPr");
-                    int span = Math.Max(1, (int)Number(props2 == null ? null : props2.Element(Word + "gridSpan"), "val", 1));
+                    XElement cellProperties = cell.Element(Word + "tcPr");
+                    int span = Math.Max(1, (int)Number(cellProperties == null ? null : cellProperties.Element(Word + "gridSpan"), "val", 1));
                     // Width is the sum of the grid columns covered. With grid 2000,3000,1500,
                     // column 1 and span 2 give 4500. Past the grid's end the sum is 0, so tcW is
                     // used instead.
                     double width = grid.Skip(column).Take(span).Sum();
-                    if (width <= 0) width = Number(props2 == null ? null : props2.Element(Word + "tcW"), "w", 100);
+                    if (width <= 0) width = Number(cellProperties == null ? null : cellProperties.Element(Word + "tcW"), "w", 100);
                     widths.Add(Number(Math.Max(1, Math.Round(width))));
                     XElement output = new XElement("cell");
-                    ApplyBorders(output, tableProperties.Element(Word + "tblBorders"), props2 == null ? null : props2.Element(Word + "tcBorders"), rowIndex, rows.Length, cellIndex, cells.Length);
-                    XElement merge = props2 == null ? null : props2.Element(Word + "vMerge");
+                    ApplyBorders(output, tableProperties.Element(Word + "tblBorders"), cellProperties == null ? null : cellProperties.Element(Word + "tcBorders"), rowIndex, rows.Length, cellIndex, cells.Length);
+                    XElement merge = cellProperties == null ? null : cellProperties.Element(Word + "vMerge");
                     // A continued vertical merge loses its top border so it joins the cell above.
                     // It loses its bottom border when the next row has a continuing merge cell
                     // starting at the same grid column. Matching uses only the starting column,
@@ -253,16 +253,16 @@ namespace Mellavex.Desktop
         {
             XElement rawProperties = source.Element(Word + "pPr");
             string style = Value(rawProperties == null ? null : rawProperties.Element(Word + "pStyle"), "val") ?? "Normal";
-            XElement pp = new XElement(Word + "pPr");
+            XElement paragraphProperties = new XElement(Word + "pPr");
             XElement docDefault = defaults == null ? null : defaults.Elements(Word + "pPrDefault").Elements(Word + "pPr").FirstOrDefault();
             // Precedence rises from document defaults, to the style chain, to direct paragraph
             // properties.
-            Merge(pp, docDefault); Merge(pp, Resolve(style, "pPr", new HashSet<string>())); Merge(pp, rawProperties);
+            Merge(paragraphProperties, docDefault); Merge(paragraphProperties, Resolve(style, "pPr", new HashSet<string>())); Merge(paragraphProperties, rawProperties);
             XElement paragraph = new XElement("paragraph");
-            string align = Value(pp.Element(Word + "jc"), "val");
+            string align = Value(paragraphProperties.Element(Word + "jc"), "val");
             // Only center, right and both are mapped. Every other value becomes 0.
             paragraph.SetAttributeValue("Alignment", align == "center" ? 1 : align == "right" ? 2 : align == "both" ? 3 : 0);
-            XElement ind = pp.Element(Word + "ind");
+            XElement ind = paragraphProperties.Element(Word + "ind");
             if (ind != null) {
                 paragraph.SetAttributeValue("LeftIndent", Number(Number(ind, "left", 0) / 20));
                 paragraph.SetAttributeValue("RightIndent", Number(Number(ind, "right", 0) / 20));
@@ -270,7 +270,7 @@ namespace Mellavex.Desktop
                 // points.
                 paragraph.SetAttributeValue("FirstLineIndent", Number((Number(ind, "firstLine", 0) - Number(ind, "hanging", 0)) / 20));
             }
-            XElement spacing = pp.Element(Word + "spacing");
+            XElement spacing = paragraphProperties.Element(Word + "spacing");
             if (spacing != null) {
                 paragraph.SetAttributeValue("SpaceAbove", Number(Number(spacing, "before", 0) / 20));
                 paragraph.SetAttributeValue("SpaceBelow", Number(Number(spacing, "after", 0) / 20));
@@ -278,7 +278,7 @@ namespace Mellavex.Desktop
                 // 0.5, 240 → 0.
                 if (Value(spacing, "lineRule") == null || Value(spacing, "lineRule") == "auto") paragraph.SetAttributeValue("LineSpacing", Number(Number(spacing, "line", 240) / 240 - 1));
             }
-            string prefix = NumberingPrefix(pp.Element(Word + "numPr"));
+            string prefix = NumberingPrefix(paragraphProperties.Element(Word + "numPr"));
             // The offset is read before appending, so the prefix becomes its own content ahead of
             // the runs.
             if (prefix.Length > 0) { paragraph.Add(new XElement("content", new XAttribute("startOffset", text.Length), new XAttribute("length", prefix.Length))); text.Append(prefix); }
@@ -290,22 +290,22 @@ namespace Mellavex.Desktop
                 }
                 if (buffer.Length == 0) continue;
                 XElement content = new XElement("content", new XAttribute("startOffset", text.Length), new XAttribute("length", buffer.Length));
-                XElement style2 = new XElement(Word + "rPr");
-                XElement rd = defaults == null ? null : defaults.Elements(Word + "rPrDefault").Elements(Word + "rPr").FirstOrDefault();
+                XElement runProperties = new XElement(Word + "rPr");
+                XElement runDefault = defaults == null ? null : defaults.Elements(Word + "rPrDefault").Elements(Word + "rPr").FirstOrDefault();
                 // Run precedence is document defaults, then the paragraph style's rPr, then the
                 // character style, then direct rPr.
-                Merge(style2, rd); Merge(style2, Resolve(style, "rPr", new HashSet<string>())); XElement direct = run.Element(Word + "rPr");
-                Merge(style2, Resolve(Value(direct == null ? null : direct.Element(Word + "rStyle"), "val"), "rPr", new HashSet<string>()));
-                Merge(style2, direct);
+                Merge(runProperties, runDefault); Merge(runProperties, Resolve(style, "rPr", new HashSet<string>())); XElement direct = run.Element(Word + "rPr");
+                Merge(runProperties, Resolve(Value(direct == null ? null : direct.Element(Word + "rStyle"), "val"), "rPr", new HashSet<string>()));
+                Merge(runProperties, direct);
                 foreach (string name in new[] { "b", "i", "u" }) {
                     // An element with no val counts as on. Only "0", "false" and "none" turn it
                     // off.
-                    XElement d = style2.Element(Word + name); if (d != null) content.SetAttributeValue(name == "b" ? "bold" : name == "i" ? "italic" : "underline", Value(d, "val") != "0" && Value(d, "val") != "false" && Value(d, "val") != "none" ? "true" : "false");
+                    XElement toggle = runProperties.Element(Word + name); if (toggle != null) content.SetAttributeValue(name == "b" ? "bold" : name == "i" ? "italic" : "underline", Value(toggle, "val") != "0" && Value(toggle, "val") != "false" && Value(toggle, "val") != "none" ? "true" : "false");
                 }
-                string family = Value(style2.Element(Word + "rFonts"), "ascii"); if (family != null) content.SetAttributeValue("family", family);
+                string family = Value(runProperties.Element(Word + "rFonts"), "ascii"); if (family != null) content.SetAttributeValue("family", family);
                 // Sizes are in half-points, so 24 → 12. The text is appended after the if, so it
                 // is added whether or not a size is set.
-                if (style2.Element(Word + "sz") != null) content.SetAttributeValue("size", Math.Max(1, (int)Math.Round(Number(style2.Element(Word + "sz"), "val", 24) / 2))); text.Append(buffer); paragraph.Add(content);
+                if (runProperties.Element(Word + "sz") != null) content.SetAttributeValue("size", Math.Max(1, (int)Math.Round(Number(runProperties.Element(Word + "sz"), "val", 24) / 2))); text.Append(buffer); paragraph.Add(content);
             }
             // Every paragraph ends with a one-character newline content. This keeps the offsets
             // continuous across paragraphs.
@@ -317,15 +317,15 @@ namespace Mellavex.Desktop
         {
             if (properties == null || numbering == null) return "";
             string id = Value(properties.Element(Word + "numId"), "val");
-            XElement option = numbering.Root.Elements(Word + "num").FirstOrDefault(value => Value(value, "numId") == id);
+            XElement instance = numbering.Root.Elements(Word + "num").FirstOrDefault(element => Value(element, "numId") == id);
             // numId 0 means the paragraph is not numbered.
-            if (option == null || id == "0") return "";
-            string abstractId = Value(option.Element(Word + "abstractNumId"), "val");
-            XElement definition = numbering.Root.Elements(Word + "abstractNum").FirstOrDefault(value => Value(value, "abstractNumId") == abstractId);
+            if (instance == null || id == "0") return "";
+            string abstractId = Value(instance.Element(Word + "abstractNumId"), "val");
+            XElement definition = numbering.Root.Elements(Word + "abstractNum").FirstOrDefault(element => Value(element, "abstractNumId") == abstractId);
             int level = (int)Number(properties.Element(Word + "ilvl"), "val", 0);
             if (definition == null || level < 0 || level > 8) return "";
-            XElement lvl = definition.Elements(Word + "lvl").FirstOrDefault(value => Number(value, "ilvl", 0) == level);
-            XElement lvlOverride = option.Elements(Word + "lvlOverride").FirstOrDefault(value => Number(value, "ilvl", 0) == level);
+            XElement lvl = definition.Elements(Word + "lvl").FirstOrDefault(element => Number(element, "ilvl", 0) == level);
+            XElement lvlOverride = instance.Elements(Word + "lvlOverride").FirstOrDefault(element => Number(element, "ilvl", 0) == level);
             if (lvlOverride != null && lvlOverride.Element(Word + "lvl") != null) lvl = lvlOverride.Element(Word + "lvl");
             if (lvl == null) return "";
             // Counters are kept per numId, not per abstract definition. Two num entries sharing
@@ -341,7 +341,7 @@ namespace Mellavex.Desktop
             if (format == "bullet") return "• ";
             string pattern = Value(lvl.Element(Word + "lvlText"), "val") ?? "%1.";
             for (int i = 0; i <= level; i++) {
-                XElement parent = definition.Elements(Word + "lvl").FirstOrDefault(value => Number(value, "ilvl", 0) == i);
+                XElement parent = definition.Elements(Word + "lvl").FirstOrDefault(element => Number(element, "ilvl", 0) == i);
                 string parentFormat = Value(parent == null ? null : parent.Element(Word + "numFmt"), "val");
                 // A parent level never used so far shows its start value. Parent formats come from
                 // the abstract definition even when an override replaced the current level.
