@@ -61,12 +61,12 @@ public static class OfferLayout {
                 if (spacing == null) { spacing = new XElement(Word + "spacing"); props.Add(spacing); }
                 // 240 with "auto" is single line spacing, and paragraph gaps are removed.
                 spacing.SetAttributeValue(Word + "before", 0); spacing.SetAttributeValue(Word + "after", 0); spacing.SetAttributeValue(Word + "line", 240); spacing.SetAttributeValue(Word + "lineRule", "auto");
-                bool table = paragraph.Ancestors(Word + "tc").Any();
+                bool inTableCell = paragraph.Ancestors(Word + "tc").Any();
                 // A paragraph counts as empty when it holds only its properties and bookmarks.
                 bool empty = !paragraph.Elements().Any(node => node.Name != Word + "pPr" && node.Name != Word + "bookmarkStart" && node.Name != Word + "bookmarkEnd");
                 // Empty paragraphs outside table cells shrink to 1 pt text on an exact 1 pt line.
                 // Empty paragraphs inside cells keep single spacing.
-                if (!table && empty) {
+                if (!inTableCell && empty) {
                     XElement runProps = props.Element(Word + "rPr"); if (runProps == null) { runProps = new XElement(Word + "rPr"); props.Add(runProps); }
                     SetSize(runProps, 2); spacing.SetAttributeValue(Word + "line", 20); spacing.SetAttributeValue(Word + "lineRule", "exact");
                 }
@@ -95,16 +95,16 @@ public static class OfferLayout {
         // Both the normal and complex-script sizes are set so that either script measures the
         // same.
         foreach (string name in new[] { "sz", "szCs" }) {
-            XElement value = properties.Element(Word + name);
-            if (value == null) { value = new XElement(Word + name); properties.Add(value); }
-            value.SetAttributeValue(Word + "val", halfPoints);
+            XElement size = properties.Element(Word + name);
+            if (size == null) { size = new XElement(Word + name); properties.Add(size); }
+            size.SetAttributeValue(Word + "val", halfPoints);
         }
     }
-    static int Pages(string path) { using (PdfSharp.Pdf.PdfDocument document = PdfSharp.Pdf.IO.PdfReader.Open(path, PdfDocumentOpenMode.Import)) return document.PageCount; }
+    static int Pages(string path) { using (PdfDocument document = PdfReader.Open(path, PdfDocumentOpenMode.Import)) return document.PageCount; }
 }
 
 static class PdfPipeline {
-    // PDFSharp re-writes every object, so an existing signature would become invalid.
+    // PDFsharp re-writes every object, so an existing signature would become invalid.
     // Therefore documents with form fields are rejected with a typed error.
     internal static void FinalizeGenerated(string path) {
         // The unique suffix keeps concurrent runs from sharing a temp file. The original is
@@ -112,7 +112,7 @@ static class PdfPipeline {
         // way.
         string temp = path + ".normalized-" + Guid.NewGuid().ToString("N");
         try {
-            using (var document = PdfSharp.Pdf.IO.PdfReader.Open(path, PdfDocumentOpenMode.Modify)) {
+            using (var document = PdfReader.Open(path, PdfDocumentOpenMode.Modify)) {
                 if (document.AcroForm != null && document.AcroForm.Fields.Elements.Count > 0) throw new InvalidDataException("İmzalı veya etkileşimli PDF bu işlemle yeniden yazılamaz.");
                 // Word/LibreOffice page splitting can occasionally copy an otherwise empty template page.
                 // Remove only a final page that has no field annotation and no visible object.
@@ -129,8 +129,8 @@ static class PdfPipeline {
     /// Text joins the parts in order. BodyText marks visible text outside the footer band.
     /// </summary>
     sealed class Footer { public CSequence Content; public readonly List<CString> Parts = new List<CString>(); public bool BodyText; public string Text { get { return string.Concat(Parts.Select(part => part.Value)); } } }
-    static Footer ReadFooter(PdfSharp.Pdf.PdfPage page) {
-        var footer = new Footer { Content = PdfSharp.Pdf.Content.ContentReader.ReadContent(page) };
+    static Footer ReadFooter(PdfPage page) {
+        var footer = new Footer { Content = ContentReader.ReadContent(page) };
         double y = double.NaN;
         for (int i = 0; i < footer.Content.Count; i++) {
             var op = footer.Content[i] as COperator; if (op == null) continue;
@@ -155,7 +155,7 @@ static class PdfPipeline {
             var array = sequence[i] as CArray; if (array != null) CollectStrings(array, strings);
         }
     }
-    static void RemoveFooterOnlyTail(PdfSharp.Pdf.PdfDocument document) {
+    static void RemoveFooterOnlyTail(PdfDocument document) {
         int pages = document.PageCount; if (pages < 2) return;
         var last = document.Pages[pages - 1];
         var tail = ReadFooter(last);
@@ -177,13 +177,13 @@ static class PdfPipeline {
             }
             previous = op;
         }
-        var expected = new List<Footer>();
+        var earlierFooters = new List<Footer>();
         // Every earlier footer must be blank or read "k/N". If any does not, nothing is removed or
         // renumbered.
-        for (int page = 0; page < pages - 1; page++) { var footer = ReadFooter(document.Pages[page]); if (!string.IsNullOrWhiteSpace(footer.Text) && footer.Text.Trim() != (page + 1) + "/" + pages) return; expected.Add(footer); }
+        for (int page = 0; page < pages - 1; page++) { var footer = ReadFooter(document.Pages[page]); if (!string.IsNullOrWhiteSpace(footer.Text) && footer.Text.Trim() != (page + 1) + "/" + pages) return; earlierFooters.Add(footer); }
         document.Pages.RemoveAt(pages - 1);
-        for (int page = 0; page < expected.Count; page++) {
-            var footer = expected[page]; if (string.IsNullOrWhiteSpace(footer.Text)) continue;
+        for (int page = 0; page < earlierFooters.Count; page++) {
+            var footer = earlierFooters[page]; if (string.IsNullOrWhiteSpace(footer.Text)) continue;
             int slash = footer.Text.IndexOf('/');
             // Splices the new total after the slash and pads to the old length, so the parts below
             // can be refilled by their original lengths. For example, "1/3" with 3 pages becomes
@@ -197,9 +197,9 @@ static class PdfPipeline {
             document.Pages[page].Contents.AppendContent().CreateStream(footer.Content.ToContent());
         }
     }
-    static bool IsEmptyTrailingPage(PdfSharp.Pdf.PdfPage page) {
+    static bool IsEmptyTrailingPage(PdfPage page) {
         if (page.Annotations.Count > 0) return false;
-        var sequence = PdfSharp.Pdf.Content.ContentReader.ReadContent(page);
+        var sequence = ContentReader.ReadContent(page);
         var list = new List<COperator>(); for (int i = 0; i < sequence.Count; i++) if (sequence[i] is COperator) list.Add((COperator)sequence[i]);
         // Pages with more than 60 operators are never treated as empty.
         var operations = list.ToArray(); if (operations.Length > 60) return false;

@@ -1,5 +1,4 @@
 using System;
-using Mellavex.Desktop;
 
 namespace Mellavex.Desktop {
 /// <summary>

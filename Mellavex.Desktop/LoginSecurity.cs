@@ -27,7 +27,7 @@ namespace Mellavex.Desktop
             // The password followed by the profile id is hashed under UTF-8, the system ANSI code
             // page and UTF-16LE; any one match is accepted.
             foreach (var candidate in new[] { Encoding.UTF8, Encoding.Default, Encoding.Unicode })
-            using (var md5 = System.Security.Cryptography.MD5.Create())
+            using (var md5 = MD5.Create())
                 if (string.Equals(BitConverter.ToString(md5.ComputeHash(candidate.GetBytes(password + ProfileId))).Replace("-", ""), value, StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
@@ -42,14 +42,14 @@ namespace Mellavex.Desktop
         static bool Verify(string password) { return Store.Exists ? Store.Verify(password) : LegacyMatches(password, Legacy()); }
         static Form Dialog(string title, int height)
         {
-            return new Form { Text = title, ClientSize = new System.Drawing.Size(530, height), Font = new System.Drawing.Font("Segoe UI", 11f),
+            return new Form { Text = title, ClientSize = new Size(530, height), Font = new Font("Segoe UI", 11f),
                 StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false,
-                BackColor = System.Drawing.Color.FromArgb(244, 247, 250) };
+                BackColor = Color.FromArgb(244, 247, 250) };
         }
         static TextBox Box(Form form, string caption, int top, bool password)
         { form.Controls.Add(new Label { Text = caption, Left = 22, Top = top, Width = 485 }); var text = new TextBox { Left = 22, Top = top + 28, Width = 485, UseSystemPasswordChar = password }; form.Controls.Add(text); return text; }
         static Button Button(Form form, string caption, int left, int top, int width)
-        { var b = new Button { Text = caption, Left = left, Top = top, Width = width, Height = 38, BackColor = System.Drawing.Color.FromArgb(36, 111, 168), ForeColor = System.Drawing.Color.White, FlatStyle = FlatStyle.Flat }; form.Controls.Add(b); return b; }
+        { var b = new Button { Text = caption, Left = left, Top = top, Width = width, Height = 38, BackColor = Color.FromArgb(36, 111, 168), ForeColor = Color.White, FlatStyle = FlatStyle.Flat }; form.Controls.Add(b); return b; }
 
         public static bool EnsureAuthenticated()
         {
@@ -59,7 +59,7 @@ namespace Mellavex.Desktop
             using (var delay = new Timer { Interval = 30000 })
             {
                 var password = Box(form, "Giriş şifreniz", 22, true);
-                var info = new Label { Left = 22, Top = 98, Width = 485, Height = 46, ForeColor = System.Drawing.Color.Firebrick }; form.Controls.Add(info);
+                var info = new Label { Left = 22, Top = 98, Width = 485, Height = 46, ForeColor = Color.Firebrick }; form.Controls.Add(info);
                 var login = Button(form, "Giriş Yap", 22, 171, 232);
                 var recover = Button(form, "Şifremi Unuttum", 266, 171, 241);
                 int failures = 0;
@@ -73,7 +73,7 @@ namespace Mellavex.Desktop
                 };
                 // A successful reset does not sign in; the user still has to enter the new
                 // password.
-                recover.Click += delegate { if (Recover(form)) { info.ForeColor = System.Drawing.Color.DarkGreen; info.Text = "Şifreniz yenilendi. Yeni şifrenizle giriş yapınız."; } };
+                recover.Click += delegate { if (Recover(form)) { info.ForeColor = Color.DarkGreen; info.Text = "Şifreniz yenilendi. Yeni şifrenizle giriş yapınız."; } };
                 form.AcceptButton = login;
                 return form.ShowDialog() == DialogResult.OK;
             }
@@ -87,7 +87,7 @@ namespace Mellavex.Desktop
             var current = Box(form, "Mevcut şifre", 16, true); current.Enabled = !recovering;
             var next = Box(form, "Yeni şifre — en az 4 karakter", 88, true);
             var repeat = Box(form, "Yeni şifre tekrar", 160, true);
-            var info = new Label { Left = 22, Top = 227, Width = 485, Height = 48, ForeColor = System.Drawing.Color.Firebrick }; form.Controls.Add(info);
+            var info = new Label { Left = 22, Top = 227, Width = 485, Height = 48, ForeColor = Color.Firebrick }; form.Controls.Add(info);
             var save = Button(form, "Şifreyi Kaydet", 22, 300, 485);
             // Any error, including those from ChangePassword, is shown in the label and the form
             // stays open.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Data.OleDb;
 using System.IO;
@@ -15,7 +16,7 @@ namespace Mellavex.Desktop {
  /// </summary>
  public static class RuntimeHost {
   static readonly object LogLock = new object();
-  static readonly System.Collections.Generic.HashSet<Form> Joined = new System.Collections.Generic.HashSet<Form>();
+  static readonly HashSet<Form> Joined = new HashSet<Form>();
   /// <summary>
   /// The engine's Main calls this first: taskbar identity, the licence client, then the licence
   /// gate and the sign-in. False means either was not passed and the engine ends. Afterwards every

@@ -138,7 +138,7 @@ public static class TemplateRuntime {
         Directory.CreateDirectory(logDirectory);
         string hash = null;
         // The hash is lowercase hex. It is null when nothing was selected or the file is missing.
-        if (selected != null && File.Exists(selected)) using (var sha = System.Security.Cryptography.SHA256.Create()) using (var stream = File.OpenRead(selected)) hash = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
+        if (selected != null && File.Exists(selected)) using (var sha = SHA256.Create()) using (var stream = File.OpenRead(selected)) hash = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
         var serializer = new JavaScriptSerializer();
         var entry = serializer.Serialize(new { utc = DateTime.UtcNow.ToString("o"), requested, selected, sha256 = hash, templateRevision = "2026-10-18-cmk253-v2", reason });
         // The lock serializes appends within this process. The encoding writes no BOM, so every

@@ -11,7 +11,7 @@ namespace Mellavex.Desktop
     public static class UpdateUi
     {
 static void Open(string url){Process.Start(new ProcessStartInfo(url){UseShellExecute=true});}
-public static void Attach(Form main,Mellavex.Lisans.Test.Client client){
+public static void Attach(Form main,Client client){
 var current=new Version(FileVersionInfo.GetVersionInfo(typeof(RuntimeHost).Assembly.Location).FileVersion);
 AttachCore(main,current,client.CheckUpdate,Open,m=>UiNotice.Show(main,m,"Güncelleme",MessageBoxButtons.OK,MessageBoxIcon.Information));
 }

@@ -1,4 +1,4 @@
-using System;using System.Drawing;using System.IO;using System.Linq;using System.Runtime.InteropServices;using System.Windows.Forms;
+using System;using System.Collections.Generic;using System.Drawing;using System.IO;using System.Linq;using System.Runtime.InteropServices;using System.Windows.Forms;
 namespace Mellavex.Desktop {
  public static class WindowPolicy {
   /// <summary>
@@ -11,13 +11,13 @@ namespace Mellavex.Desktop {
   /// repeated idle passes add nothing.
   /// </summary>
   public static void Initialize(){ if(initialized)return; initialized=true; SetCurrentProcessExplicitAppUserModelID(Brand.ApplicationId); Application.Idle+=(_,__)=>{ foreach(var form in Application.OpenForms.Cast<Form>().ToArray())Attach(form); }; }
-  static readonly System.Collections.Generic.HashSet<Form> Forms=new System.Collections.Generic.HashSet<Form>();
+  static readonly HashSet<Form> Forms=new HashSet<Form>();
   /// <summary>
   /// An unshown form that shows in the taskbar is owned by the "islistesi" form and removed from
   /// the taskbar. "Istinabe" and "Test" keep their designed client size as the scroll minimum, so
   /// shrinking scrolls instead of squeezing. Forms leave the set on dispose.
   /// </summary>
-  public static void Attach(Form form){ if(Forms.Contains(form))return; Forms.Add(form); var icon=Path.Combine(RuntimeHost.Root,"assets",Brand.IconFile); if(File.Exists(icon)){var appIcon=new Icon(icon,256,256);form.Icon=appIcon;form.Disposed+=(____,_____)=>appIcon.Dispose();} var owner=Application.OpenForms.Cast<Form>().FirstOrDefault(candidate=>candidate.GetType().Name=="islistesi"); if(!form.Visible&&owner!=null&&!ReferenceEquals(owner,form)&&form.ShowInTaskbar){form.Owner=owner;form.ShowInTaskbar=false;} InputBorders.Attach(form); Action fit=()=>Fit(form,Screen.FromControl(form.Owner??form).WorkingArea); form.Shown+=(_,__)=>fit(); if(form.GetType().Name=="Istinabe"||form.GetType().Name=="Test"){var natural=form.ClientSize;form.AutoScroll=true;form.AutoScrollMinSize=natural;form.Resize+=(_,__)=>{if(form.WindowState==FormWindowState.Normal)form.AutoScrollMinSize=natural;};} if(form.Visible)fit(); form.Disposed+=(_,__)=>Forms.Remove(form); }
+  public static void Attach(Form form){ if(Forms.Contains(form))return; Forms.Add(form); var icon=Path.Combine(RuntimeHost.Root,"assets",Brand.IconFile); if(File.Exists(icon)){var appIcon=new Icon(icon,256,256);form.Icon=appIcon;form.Disposed+=(_,__)=>appIcon.Dispose();} var owner=Application.OpenForms.Cast<Form>().FirstOrDefault(candidate=>candidate.GetType().Name=="islistesi"); if(!form.Visible&&owner!=null&&!ReferenceEquals(owner,form)&&form.ShowInTaskbar){form.Owner=owner;form.ShowInTaskbar=false;} InputBorders.Attach(form); Action fit=()=>Fit(form,Screen.FromControl(form.Owner??form).WorkingArea); form.Shown+=(_,__)=>fit(); if(form.GetType().Name=="Istinabe"||form.GetType().Name=="Test"){var natural=form.ClientSize;form.AutoScroll=true;form.AutoScrollMinSize=natural;form.Resize+=(_,__)=>{if(form.WindowState==FormWindowState.Normal)form.AutoScrollMinSize=natural;};} if(form.Visible)fit(); form.Disposed+=(_,__)=>Forms.Remove(form); }
   /// <summary>
   /// The minimum size is clamped first, otherwise the size could not shrink to the area. Example:
   /// the area spans 0–1920, the form is 800 wide and the owner's centre is at 1800. X becomes
