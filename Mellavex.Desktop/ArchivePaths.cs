@@ -120,7 +120,7 @@ namespace Mellavex.Desktop {
   /// Brand.
   /// </summary>
   public static readonly Color Navy=ColorTranslator.FromHtml(Read("navy","#14253F"));
-  public static readonly Color Teal=ColorTranslator.FromHtml(Read("primary","#338DD1"));
+  public static readonly Color Primary=ColorTranslator.FromHtml(Read("primary","#338DD1"));
   public static readonly Color Selection=ColorTranslator.FromHtml(Read("selection","#DCEFFA"));
   public static readonly Color Background=ColorTranslator.FromHtml(Read("background","#F4F7FA"));
   public static readonly Color Ink=ColorTranslator.FromHtml(Read("text","#263445"));

@@ -70,7 +70,7 @@ public static class EntryForms {
                 // An item is pre-checked if it equals the whole role text or any comma-separated
                 // part of it.
                 foreach (var item in primary.Items.Cast<string>().Where(item => !item.Contains(","))) list.Items.Add(item, string.Equals(item, role.Text, StringComparison.CurrentCultureIgnoreCase) || role.Text.Split(',').Any(part => string.Equals(part.Trim(), item, StringComparison.CurrentCultureIgnoreCase)));
-                var ok = new Button { Dock = DockStyle.Bottom, Text = "Seçimi uygula", Height = 40, DialogResult = DialogResult.OK, BackColor = Brand.Teal, ForeColor = Color.White };
+                var ok = new Button { Dock = DockStyle.Bottom, Text = "Seçimi uygula", Height = 40, DialogResult = DialogResult.OK, BackColor = Brand.Primary, ForeColor = Color.White };
                 chooser.Controls.Add(list); chooser.Controls.Add(ok); chooser.AcceptButton = ok;
                 // Selecting the joined value writes it to the role box through the combo handler.
                 // With nothing checked the role is left unchanged.

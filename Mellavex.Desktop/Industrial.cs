@@ -236,7 +236,7 @@ public static class ProfileEditor {
                 // A missing setting shows as an empty box.
                 var box = new TextBox { Text = Convert.ToString(RuntimeHost.Settings[fields[i, 1]]), Dock = DockStyle.Fill, Margin = new Padding(4, 9, 4, 4) }; inputs.Add(fields[i, 1], box); layout.Controls.Add(box, 1, i);
             }
-            var save = new Button { Text = "Kaydet", AutoSize = true, BackColor = Brand.Teal, ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
+            var save = new Button { Text = "Kaydet", AutoSize = true, BackColor = Brand.Primary, ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
             save.Click += (sender, arguments) => {
                 try {
                     using (var connection = RuntimeHost.OpenDatabase()) using (var command = connection.CreateCommand()) {

@@ -6,8 +6,8 @@ using System.Windows.Forms;
 
 namespace Mellavex.Desktop {
  /// <summary>
- /// Frames are painted by the parent, one pixel outside each input. Red marks an error, teal marks
- /// focus, and grey is used otherwise.
+ /// Frames are painted by the parent, one pixel outside each input. Red marks an error, the
+ /// primary colour marks focus, and grey is used otherwise.
  /// </summary>
  public static class InputBorders {
   public static readonly Color Normal=Color.FromArgb(155,174,194); static readonly HashSet<Control> Watched=new HashSet<Control>(); static readonly HashSet<Control> Invalid=new HashSet<Control>();
@@ -27,6 +27,6 @@ namespace Mellavex.Desktop {
   /// <summary>
   /// An error outranks focus when choosing the colour.
   /// </summary>
-  static void PaintBorders(object sender,PaintEventArgs args) { foreach(Control control in ((Control)sender).Controls) { if(!control.Visible || !IsInput(control)) continue; var outside=control.Bounds; outside.Inflate(1,1); using(var pen=new Pen(Invalid.Contains(control)?CorporateUi.Danger:control.ContainsFocus?Brand.Teal:Normal)) args.Graphics.DrawRectangle(pen,outside); } }
+  static void PaintBorders(object sender,PaintEventArgs args) { foreach(Control control in ((Control)sender).Controls) { if(!control.Visible || !IsInput(control)) continue; var outside=control.Bounds; outside.Inflate(1,1); using(var pen=new Pen(Invalid.Contains(control)?CorporateUi.Danger:control.ContainsFocus?Brand.Primary:Normal)) args.Graphics.DrawRectangle(pen,outside); } }
  }
 }

@@ -41,7 +41,7 @@ namespace Mellavex.Desktop {
    // and Yes to its left. Unknown button sets fall back to a single OK.
    var results = buttons==MessageBoxButtons.OK ? new[]{DialogResult.OK} : buttons==MessageBoxButtons.OKCancel ? new[]{DialogResult.Cancel, DialogResult.OK} : buttons==MessageBoxButtons.YesNo ? new[]{DialogResult.No, DialogResult.Yes} : buttons==MessageBoxButtons.YesNoCancel ? new[]{DialogResult.Cancel, DialogResult.No, DialogResult.Yes} : buttons==MessageBoxButtons.RetryCancel ? new[]{DialogResult.Cancel, DialogResult.Retry} : buttons==MessageBoxButtons.AbortRetryIgnore ? new[]{DialogResult.Ignore, DialogResult.Retry, DialogResult.Abort} : new[]{DialogResult.OK};
    foreach (var result in results) {
-    var button = new Button {Text=Label(result), DialogResult=result, Width=100, Height=34, FlatStyle=FlatStyle.Flat, BackColor=result==DialogResult.Yes || result==DialogResult.OK ? Brand.Teal : Color.White, ForeColor=result==DialogResult.Yes || result==DialogResult.OK ? Color.White : CorporateUi.Ink};
+    var button = new Button {Text=Label(result), DialogResult=result, Width=100, Height=34, FlatStyle=FlatStyle.Flat, BackColor=result==DialogResult.Yes || result==DialogResult.OK ? Brand.Primary : Color.White, ForeColor=result==DialogResult.Yes || result==DialogResult.OK ? Color.White : CorporateUi.Ink};
     actions.Controls.Add(button);
     // With YesNoCancel, No is added after Cancel, so Escape returns No. A lone button is also the
     // Escape button.
