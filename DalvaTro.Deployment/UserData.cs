@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Remoting;
 
 namespace DalvaTro.Deployment
 {

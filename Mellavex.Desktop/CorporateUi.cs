@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Data; using System.Drawing; using System.Drawing.Drawing2D; using System.Globalization; using System.IO; using System.Linq; using System.Reflection; using System.Security.Cryptography; using System.Text; using System.Text.RegularExpressions; using System.Threading.Tasks; using System.Windows.Forms;
+using System; using System.Collections.Generic; using System.Data; using System.Drawing; using System.Drawing.Drawing2D; using System.Globalization; using System.Linq; using System.Reflection; using System.Text.RegularExpressions; using System.Windows.Forms;
 
 namespace Mellavex.Desktop{public static class CorporateUi{public static readonly Color Background=Brand.Background,Selection=Brand.Selection,Ink=Brand.Ink,Danger=Brand.Error,Success=Color.FromArgb(27,94,32),Information=Color.FromArgb(21,101,192);
 static readonly HashSet<Control> Applied=new HashSet<Control>();

@@ -6,7 +6,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace Mellavex.Desktop {

@@ -1,5 +1,3 @@
-using System;
-
 namespace Mellavex.Desktop {
 /// <summary>
 /// Swaps exact legacy wordings that give a 3-day period for the 7-day wording. Matches must be

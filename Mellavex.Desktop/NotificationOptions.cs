@@ -1,5 +1,4 @@
 using System;
-using System.Data.OleDb;
 
 namespace Mellavex.Desktop {
 /// <summary>

@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using System;

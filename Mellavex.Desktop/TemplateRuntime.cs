@@ -1,15 +1,9 @@
 using System;
 using System.IO;
-using System.Data;
-using System.Data.OleDb;
-using System.Drawing.Imaging;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
-using System.Web;
 using System.Web.Script.Serialization;
 using System.Security.Cryptography;
 using System.Windows.Forms;

@@ -1,9 +1,3 @@
-using System;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-
 namespace Mellavex.Lisans.Test
 {
     /// <summary>

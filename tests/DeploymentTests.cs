@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
-using System.Windows.Forms;
 using DalvaTro.Deployment;
 using Mellavex.Desktop;
 using Mellavex.Lisans.Test;

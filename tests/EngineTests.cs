@@ -1,6 +1,5 @@
 using System;
 using System.Configuration;
-using System.Data.Common;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
