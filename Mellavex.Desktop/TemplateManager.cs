@@ -45,8 +45,8 @@ namespace Mellavex.Desktop {
       // Ordinal comparison keeps marker names case-sensitive, so "XXadXX" and "XXAdXX" count as
       // different markers.
       var set = new HashSet<string>(StringComparer.Ordinal);
-      using (var z = ZipFile.OpenRead(path)) {
-        foreach (var entry in z.Entries) {
+      using (var archive = ZipFile.OpenRead(path)) {
+        foreach (var entry in archive.Entries) {
           // Only the Word body, header and footer parts and the Excel shared-string table are
           // read; every other package part is ignored.
           if (!Regex.IsMatch(entry.FullName, @"^word/(document|header\d+|footer\d+)\.xml$", RegexOptions.CultureInvariant)
@@ -337,15 +337,15 @@ namespace Mellavex.Desktop {
           source = open.FileName;
         }
       }
-      using (var z = ZipFile.OpenRead(source)) {
+      using (var archive = ZipFile.OpenRead(source)) {
         // Packages carrying a VBA project are refused. Opening as a zip also rejects files that
         // are not packages.
-        if (z.Entries.Any(part => part.FullName.EndsWith("vbaProject.bin", StringComparison.OrdinalIgnoreCase)))
+        if (archive.Entries.Any(part => part.FullName.EndsWith("vbaProject.bin", StringComparison.OrdinalIgnoreCase)))
           throw new InvalidDataException("Makrolu şablon içe aktarılamaz.");
       }
       string extension;
-      using (var z = ZipFile.OpenRead(source))
-        extension = z.GetEntry("word/document.xml") != null ? "docx" : (z.GetEntry("xl/workbook.xml") != null ? "xlsx" : null);
+      using (var archive = ZipFile.OpenRead(source))
+        extension = archive.GetEntry("word/document.xml") != null ? "docx" : (archive.GetEntry("xl/workbook.xml") != null ? "xlsx" : null);
       if (extension == null) throw new InvalidDataException("Geçerli Word/Excel paketi bulunamadı.");
       // A hex GUID key always passes the key pattern that reload applies.
       var key = "custom_" + Guid.NewGuid().ToString("N");

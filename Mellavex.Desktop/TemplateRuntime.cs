@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Linq;
-using Environment = System.Environment;
 
 namespace Mellavex.Desktop {
 public static class TemplateRuntime {
